@@ -1,0 +1,42 @@
+using MyWeb.Models.Database;
+using MyWeb.Service;
+using System;
+using System.Web.Mvc;
+using System.Web.Routing;
+
+namespace MyWeb.Attributes
+{
+    public class ManageLogin : ActionFilterAttribute
+    {
+        public override void OnActionExecuting(ActionExecutingContext filterContext)
+        {
+            if (UserState.Info == null)
+            {
+                filterContext.Result = new RedirectToRouteResult("Default", new RouteValueDictionary()
+                {
+                    { "area", "Manage"},
+                    {"controller","Users" },
+                    { "action","Login"},
+                });
+                return;
+            }
+
+            var controller = filterContext.Controller.ControllerContext.RouteData.Values["controller"].ToString().ToLower();
+            var action = filterContext.ActionDescriptor.ActionName.ToLower();
+            if (controller == "users" && action == "roles"
+                && !UserState.Info.IsTopPrivilege())
+            {
+
+                filterContext.Result = new RedirectToRouteResult("Default", new RouteValueDictionary()
+                {
+                    { "area", "Manage"},
+                    {"controller","Main" },
+                    { "action","Error403"}
+                });
+                return;
+            }
+
+            base.OnActionExecuting(filterContext);
+        }
+    }
+}

@@ -1,0 +1,236 @@
+using Common;
+using MyWeb.Extensions;
+using MyWeb.Models;
+using MyWeb.Models.Database;
+using MyWeb.Service;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Mvc;
+
+namespace MyWeb.Areas.Utility.Controllers
+{
+    public class InstallController : Controller
+    {
+        private readonly IBaseService _baseService;
+
+        private readonly IUserService _userService;
+
+        private readonly IWebConfigCacheService _webConfigCacheService;
+
+        public InstallController(IBaseService baseService,
+            IWebConfigCacheService webConfigCacheService,
+            IUserService userService)
+        {
+            _baseService = baseService;
+            _userService = userService;
+            _webConfigCacheService = webConfigCacheService;
+        }
+
+        /// <summary>
+        /// 配置数据库信息
+        /// </summary>
+        [HttpGet]
+        public ActionResult Index()
+        {
+            var installed = System.Configuration.ConfigurationManager.AppSettings["Installed"];
+            if (installed == "true")
+            {
+                return Redirect("~/Utility/Install/Step2");
+            }
+
+            return View();
+        }
+
+        /// <summary>
+        /// 设置数据库信息
+        /// </summary>
+        [HttpPost]
+        public ActionResult Index(string dbAddress, string dbName, string userId, string password)
+        {
+            this.CheckArgumentMissingForAjax(dbAddress, "数据库地址");
+            this.CheckArgumentMissingForAjax(dbName, "数据库名称");
+            this.CheckArgumentMissingForAjax(userId, "数据库登录名");
+            this.CheckArgumentMissingForAjax(password, "数据库登录密码");
+
+            var installed = System.Configuration.ConfigurationManager.AppSettings["Installed"];
+            if (installed == "true")
+            {
+                return this.Fail("重复安装，请刷新后重试");
+            }
+
+            try
+            {
+                var webConfigContent = string.Empty;
+                using (var sr = new System.IO.StreamReader(this.Server.MapPath("~/Static/Install/webconfig.txt")))
+                {
+                    webConfigContent = sr.ReadToEnd();
+                    webConfigContent = webConfigContent.Replace("{dbaddress}", dbAddress);
+                    webConfigContent = webConfigContent.Replace("{dbname}", dbName);
+                    webConfigContent = webConfigContent.Replace("{userid}", userId);
+                    webConfigContent = webConfigContent.Replace("{password}", password);
+                }
+                using (var fs2 = new System.IO.FileStream(this.Server.MapPath("~/web.config"), System.IO.FileMode.Create))
+                {
+                    using (var sw = new System.IO.StreamWriter(fs2))
+                    {
+                        sw.Write(webConfigContent);
+                    }
+                }
+
+                return this.Success();
+            }
+            catch (System.Exception e)
+            {
+                return this.Fail("发生异常：" + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// 创建数据库
+        /// </summary>
+        public ActionResult Step1()
+        {
+            var installed = System.Configuration.ConfigurationManager.AppSettings["Installed"];
+            if (installed == "true")
+            {
+                return this.Fail("重复安装，请刷新后重试");
+            }
+
+            // 创建数据库
+            try
+            {
+                var sql = string.Empty;
+                using (var sr = new System.IO.StreamReader(this.Server.MapPath("~/Static/Install/sql.txt")))
+                {
+                    sql = sr.ReadToEnd();
+                }
+
+                _baseService.Excute(sql);
+
+                // 创建数据库后，修改web.config
+                var webConfig = string.Empty;
+                using (var sr = new System.IO.StreamReader(this.Server.MapPath("~/web.config")))
+                {
+                    webConfig = sr.ReadToEnd();
+                    webConfig = webConfig.Replace("{Installed}", "true");
+                }
+                using (var fs2 = new System.IO.FileStream(this.Server.MapPath("~/web.config"), System.IO.FileMode.Create))
+                {
+                    using (var sw = new System.IO.StreamWriter(fs2))
+                    {
+                        sw.Write(webConfig);
+                    }
+                }
+            }
+            catch (System.Exception e)
+            {
+                return this.Fail("创建失败：" + e.Message);
+            }
+
+            return this.Success();
+        }
+
+        /// <summary>
+        /// 设置站点信息
+        /// </summary>
+        [HttpGet]
+        public ActionResult Step2()
+        {
+            var users = _baseService.Query<User>(new UserQuery());
+            if (users.Any())
+            {
+                return Redirect("~/");
+            }
+
+            var csrf = System.Guid.NewGuid().ToString();
+            Session["step2"] = csrf;
+            ViewBag.Csrf2 = csrf;
+
+            return View();
+        }
+
+        /// <summary>
+        /// 设置站点信息
+        /// </summary>
+        [HttpPost]
+        public ActionResult Step2(string siteName, string siteAddress, string email, string loginId, string password, string nickname, string csrf)
+        {
+            this.CheckArgumentMissingForAjax(csrf, "csrf");
+            this.CheckArgumentMissingForAjax(siteName, "站点名称");
+            this.CheckArgumentMissingForAjax(siteAddress, "站点地址");
+            this.CheckArgumentMissingForAjax(email, "站长邮箱");
+            this.CheckArgumentMissingForAjax(loginId, "管理员帐号");
+            this.CheckArgumentMissingForAjax(password, "管理员密码");
+            this.CheckArgumentMissingForAjax(nickname, "管理员昵称");
+
+            if (!RegexHelper.IsEmail(email))
+            {
+                return this.Fail("邮箱格式错误");
+            }
+
+            if (loginId.Length > 16)
+            {
+                return this.Fail("用户名最长为15个字符");
+            }
+            else if (loginId.Length < 6)
+            {
+                return this.Fail("用户名最短为6个字符");
+            }
+
+            if (password.Length > 16)
+            {
+                return this.Fail("密码最长为15个字符");
+            }
+            else if (password.Length < 6)
+            {
+                return this.Fail("密码最短为6个字符");
+            }
+
+            if (Session["step2"] == null)
+            {
+                Session["step2"] = null;
+                return this.Fail("非法请求，请刷新页面重试");
+            }
+            else if (Session["step2"].ToString() != csrf)
+            {
+                Session["step2"] = null;
+                return this.Fail("非法请求，请刷新页面重试");
+            }
+
+            var users = _baseService.Query<User>(new UserQuery());
+            if (users.Any())
+            {
+                return this.Fail("已经存在用户信息，无法进行站点信息配置！请尝试删除数据库后重新安装");
+            }
+
+            // 站点配置
+            var ws = _baseService.Query<WebConfig>(new WebConfigQuery());
+            var w = ws.FirstOrDefault(x => x.ConfigKey == "SiteName");
+            w.ConfigValue = siteName;
+            _baseService.Update(w);
+            var w2 = ws.FirstOrDefault(x => x.ConfigKey == "SiteAddress");
+            w2.ConfigValue = siteAddress;
+            _baseService.Update(w2);
+            var w3 = ws.FirstOrDefault(x => x.ConfigKey == "Copyright");
+            w3.ConfigValue = "Copyright ©" + System.DateTime.Now.Year + " " + siteAddress.Replace("http://", string.Empty).Replace("https://", string.Empty).Replace("HTTP://", string.Empty).Replace("HTTPS://", string.Empty) + " 沪ICP备xxx号";
+            _baseService.Update(w3);
+            _webConfigCacheService.Remove();
+
+            // 创建管理员
+            var user = new User()
+            {
+                Email = email,
+                Exp = 0,
+                LoginId = loginId,
+                Lv = 1,
+                Nickname = nickname,
+                Type = EnumUserType.Manager,
+                RegIp = this.GetIPAddress(),
+                Password = SecretHelper.MD5Encrypt(password),
+            };
+            _baseService.Create(user);
+
+            return this.Success();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using MyWeb.Models.Database;
+using System.Collections.Generic;
+
+namespace MyWeb.BLL
+{
+    public interface IMenuService
+    {
+        IEnumerable<Menu> Query(MenuQuery query);
+    }
+}

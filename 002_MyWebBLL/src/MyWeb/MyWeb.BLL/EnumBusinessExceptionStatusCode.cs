@@ -1,0 +1,10 @@
+namespace MyWeb.BLL
+{
+    public enum EnumBusinessExceptionStatusCode
+    {
+        /// <summary>
+        /// 无效的参数
+        /// </summary>
+        InvalidParameter = 400
+    }
+}

@@ -1,0 +1,10 @@
+using MyWeb.Models;
+
+namespace MyWeb.BLL
+{
+    public interface IAdvertisementCacheService
+    {
+        AdvertisementInfo Query();
+        void Remove();
+    }
+}

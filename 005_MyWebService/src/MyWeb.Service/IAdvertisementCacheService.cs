@@ -1,0 +1,10 @@
+using MyWeb.Models;
+
+namespace MyWeb.Service
+{
+    public interface IAdvertisementCacheService
+    {
+        AdvertisementInfo Query();
+        void Remove();
+    }
+}

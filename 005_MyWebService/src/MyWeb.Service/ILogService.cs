@@ -1,0 +1,9 @@
+using MyWeb.Models.Database;
+
+namespace MyWeb.Service
+{
+    public interface ILogService
+    {
+        void Add(Log item);
+    }
+}
