@@ -42,7 +42,7 @@ namespace MyWeb.Areas.Web.Controllers
                 var exp = _baseService.PagedQuery<ExpRecord>(new ExpRecordQuery()
                 {
                     UserId = UserState.Info.Id,
-                    Type = EnumExpRecordType.签到,
+                    Type = EnumExpRecordType.SignIn,
                     PageSize = 1
                 }).FirstOrDefault();
                 if (exp == null)

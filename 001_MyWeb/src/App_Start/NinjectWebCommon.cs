@@ -7,6 +7,7 @@ using Microsoft.Web.Infrastructure.DynamicModuleHelper;
 using Ninject;
 using Ninject.Web.Common;
 using MyWeb.Models;
+using MyWeb.Service;
 [assembly: WebActivator.PreApplicationStartMethod(typeof(MyWeb.App_Start.NinjectWebCommon), "Start")]
 [assembly: WebActivator.ApplicationShutdownMethodAttribute(typeof(MyWeb.App_Start.NinjectWebCommon), "Stop")]
 
@@ -54,6 +55,20 @@ namespace MyWeb.App_Start
         private static void RegisterServices(IKernel kernel)
         {
             kernel.Bind<IBloodRepository>().To<BloodRepository>();
+            kernel.Bind<IAdvertisementCacheService>().ToMethod(ctx => Services.GetService<IAdvertisementCacheService>());
+            kernel.Bind<IArticleCacheService>().ToMethod(ctx => Services.GetService<IArticleCacheService>());
+            kernel.Bind<IArticleService>().ToMethod(ctx => Services.GetService<IArticleService>());
+            kernel.Bind<IBaseService>().ToMethod(ctx => Services.GetService<IBaseService>());
+            kernel.Bind<IBehaviorService>().ToMethod(ctx => Services.GetService<IBehaviorService>());
+            kernel.Bind<IFavoriteService>().ToMethod(ctx => Services.GetService<IFavoriteService>());
+            kernel.Bind<IForumService>().ToMethod(ctx => Services.GetService<IForumService>());
+            kernel.Bind<ILogService>().ToMethod(ctx => Services.GetService<ILogService>());
+            kernel.Bind<IMessageService>().ToMethod(ctx => Services.GetService<IMessageService>());
+            kernel.Bind<INavCacheService>().ToMethod(ctx => Services.GetService<INavCacheService>());
+            kernel.Bind<IPostCacheService>().ToMethod(ctx => Services.GetService<IPostCacheService>());
+            kernel.Bind<IPostService>().ToMethod(ctx => Services.GetService<IPostService>());
+            kernel.Bind<IUserService>().ToMethod(ctx => Services.GetService<IUserService>());
+            kernel.Bind<IWebConfigCacheService>().ToMethod(ctx => Services.GetService<IWebConfigCacheService>());
         }        
     }
 }

@@ -1,3 +1,4 @@
+using MyWeb.Extensions;
 using MyWeb.Models.Database;
 using MyWeb.Service;
 using System;
@@ -12,11 +13,11 @@ namespace MyWeb.Attributes
         {
             if (UserState.Info == null)
             {
-                filterContext.Result = new RedirectToRouteResult("Default", new RouteValueDictionary()
+                filterContext.Result = new RedirectToRouteResult("Manage_default", new RouteValueDictionary()
                 {
                     { "area", "Manage"},
-                    {"controller","Users" },
-                    { "action","Login"},
+                    {"controller","Login" },
+                    { "action","Index"},
                 });
                 return;
             }
@@ -27,7 +28,7 @@ namespace MyWeb.Attributes
                 && !UserState.Info.IsTopPrivilege())
             {
 
-                filterContext.Result = new RedirectToRouteResult("Default", new RouteValueDictionary()
+                filterContext.Result = new RedirectToRouteResult("Manage_default", new RouteValueDictionary()
                 {
                     { "area", "Manage"},
                     {"controller","Main" },

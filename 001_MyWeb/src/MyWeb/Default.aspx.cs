@@ -22,7 +22,7 @@ namespace MyWeb
         public  readonly int pagesize = 4;
         public readonly int kindId=3;
         public string keywords = "";
-        private  Contents bll = new Contents();
+        private  BLL.Contents bll = new BLL.Contents();
         public string JsonText = "";
         public int pcount;
         public int page;

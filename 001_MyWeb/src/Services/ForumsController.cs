@@ -1,3 +1,4 @@
+using User = MyWeb.Models.Database.User;
 using MyWeb.Models.Database;
 using System;
 using System.Collections.Generic;
@@ -46,7 +47,7 @@ namespace MyWeb.Areas.Web.Controllers
         public ActionResult Index()
         {
             //获取可用的板块
-            var forums = _baseService.Query(new ForumQuery() { IsEnable = true });
+            var forums = _baseService.Query<Forum>(new ForumQuery() { IsEnable = true });
             //按Sort排序
             var sortedForums = forums.OrderByDescending(x => x.Sort);
             ViewBag.Forums = sortedForums;
@@ -56,7 +57,7 @@ namespace MyWeb.Areas.Web.Controllers
             var lastPosts = new List<Post>();
             foreach (var forum in sortedForums)
             {
-                var post = _baseService.PagedQuery(new PostQuery()
+                var post = _baseService.PagedQuery<Post>(new PostQuery()
                 {
                     ForumId = forum.Id,
                     IsEnable = true,
@@ -76,11 +77,11 @@ namespace MyWeb.Areas.Web.Controllers
             var postQuery = new PostQuery()
             {
                 PageSize = 20,
-                OrderDirection = OrderDirection.Desc,
+                OrderDirection = SimpleSql.OrderDirection.Desc,
                 IsEnable = true
             };
             postQuery.SetOrderBy("IsTop,Id");
-            ViewBag.NewPosts = _baseService.PagedQuery(postQuery);
+            ViewBag.NewPosts = _baseService.PagedQuery<Post>(postQuery);
             ViewBag.HotPosts = _postCacheService.QueryHotPosts(10);
 
             return View();
@@ -94,7 +95,7 @@ namespace MyWeb.Areas.Web.Controllers
             }
 
             var forum =
-                _baseService.Query(new ForumQuery() { Id = query.ForumId, IsEnable = true }).FirstOrDefault();
+                _baseService.Query<Forum>(new ForumQuery() { Id = query.ForumId, IsEnable = true }).FirstOrDefault();
             if (forum == null)
             {
                 return Redirect($"~/Forums");
@@ -111,7 +112,7 @@ namespace MyWeb.Areas.Web.Controllers
 
             query.IsEnable = true;
             query.SetOrderBy("IsTop,Id");
-            var posts = _baseService.PagedQuery(query);
+            var posts = _baseService.PagedQuery<Post>(query);
             var userIds = posts.Select(x => x.UserId.Value).ToList();
             userIds.AddRange(posts.Where(x => x.LastUserId.HasValue).Select(x => x.LastUserId.Value));
 
@@ -186,7 +187,7 @@ namespace MyWeb.Areas.Web.Controllers
                 return Redirect("/Forums");
             }
 
-            var forum = _baseService.Query(new ForumQuery() { Id = forumId, IsEnable = true }).FirstOrDefault();
+            var forum = _baseService.Query<Forum>(new ForumQuery() { Id = forumId, IsEnable = true }).FirstOrDefault();
             if (forum == null)
             {
                 return Redirect("/Forums");
@@ -264,7 +265,7 @@ namespace MyWeb.Areas.Web.Controllers
 
             TryUpdateModel(post);
 
-            var forum = _baseService.Query(new ForumQuery() { Id = post.ForumId, IsEnable = true }).FirstOrDefault();
+            var forum = _baseService.Query<Forum>(new ForumQuery() { Id = post.ForumId, IsEnable = true }).FirstOrDefault();
             if (forum == null)
             {
                 return this.Fail("板块不存在");
@@ -343,10 +344,10 @@ namespace MyWeb.Areas.Web.Controllers
             {
                 PageSize = pageSize ?? 0,
                 Page = page ?? 0,
-                OrderDirection = OrderDirection.Asc,
+                OrderDirection = SimpleSql.OrderDirection.Asc,
                 PostId = id
             };
-            var comments = _baseService.PagedQuery(query);
+            var comments = _baseService.PagedQuery<PostComment>(query);
 
             var parentIds = comments.Where(x => x.ParentId != null).Select(x => x.ParentId).ToArray();
 
@@ -364,13 +365,13 @@ namespace MyWeb.Areas.Web.Controllers
             //查询收藏
             if (UserState.IsLogin)
             {
-                ViewBag.Favorite = _baseService.Query(new FavoriteQuery()
+                ViewBag.Favorite = _baseService.Query<Favorite>(new FavoriteQuery()
                 {
                     UserId = UserState.Info.Id,
                     ReferenceId = post.Id,
                     ReferenceType = EnumFavoriteReferenceType.Post
                 }).FirstOrDefault() != null;
-                ViewBag.Zan = _baseService.Query(new BehaviorQuery()
+                ViewBag.Zan = _baseService.Query<Behavior>(new BehaviorQuery()
                 {
                     UserId = UserState.Info.Id,
                     ReferenceId = post.Id,
@@ -419,7 +420,7 @@ namespace MyWeb.Areas.Web.Controllers
             {
                 throw new BusinessExceptionForAjax(EnumBusinessExceptionStatusCode.BadRequest, "验证码错误");
             }
-            if (UserState.User.Status != EnumUserStatus.Normal)
+            if (UserState.User.Status != EnumUserStatus.Enable)
             {
                 return this.Fail("用户状态异常，请稍后重试或联系管理员");
             }
@@ -472,7 +473,7 @@ namespace MyWeb.Areas.Web.Controllers
             //搜索
             if (!string.IsNullOrEmpty(query.TitleContains))
             {
-                var posts = _baseService.PagedQuery(query);
+                var posts = _baseService.PagedQuery<Post>(query);
                 var forums = new List<Forum>();
                 var users = new List<User>();
                 if (posts.Any())

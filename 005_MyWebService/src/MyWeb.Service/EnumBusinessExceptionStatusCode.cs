@@ -6,6 +6,6 @@ namespace MyWeb.Service
         /// <summary>
         /// 参数不合法
         /// </summary>
-        InvalidParameter = 400,
+        BadRequest = 400,
     }
 }

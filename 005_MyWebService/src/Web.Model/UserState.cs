@@ -43,7 +43,7 @@ namespace MyWeb.Service
                                         Type = user.Type.Value
                                     };
                                     HttpContext.Current.Session["Info"] = info;
-                                    if (user.Type == EnumUserType.ADMINISTRATOR)
+                                    if (user.Type == EnumUserType.管理员)
                                     {
                                         var userRoles = db.Query<UserRole>(new UserRoleQuery { UserId = user.Id.Value });
                                         info.Roles = db.QueryByIds<Role>(userRoles.Select(x => x.RoleId).ToArray()).ToArray();
@@ -87,7 +87,7 @@ namespace MyWeb.Service
         {
             get
             {
-                if (Info != null && (Info.Type == EnumUserType.ADMINISTRATOR || Info.Type== EnumUserType.ADMINISTRATOR_SUPER))
+                if (Info != null && (Info.Type == EnumUserType.管理员 || Info.Type== EnumUserType.ADMINISTRATOR_SUPER))
                 {
                     return true;
                 }

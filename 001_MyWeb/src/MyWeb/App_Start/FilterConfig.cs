@@ -1,5 +1,6 @@
 using System.Web;
 using System.Web.Mvc;
+using MyWeb.Exceptions;
 
 namespace MyWeb
 {
@@ -8,6 +9,7 @@ namespace MyWeb
         public static void RegisterGlobalFilters(GlobalFilterCollection filters)
         {
             filters.Add(new HandleErrorAttribute());
+            filters.Add(new BusinessExceptionFilter());
         }
     }
 }

@@ -28,7 +28,7 @@ namespace MyWeb.Service.Cache
             }
             else
             {
-                result = _baseService.Query<Category>(new CategoryQuery { OrderDirection = SimpleSql.OrderDirection.ASC });
+                result = _baseService.Query<Category>(new CategoryQuery { OrderDirection = SimpleSql.OrderDirection.Asc });
                 if (result.Any())
                     CacheHelper.Add("Categories", result, 43200);
             }

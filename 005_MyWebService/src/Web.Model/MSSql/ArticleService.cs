@@ -194,7 +194,7 @@ namespace MyWeb.Service.MSSql
                 foreach (var post in articles)
                 {
                     post.IsDelete = true;
-                    _database.Update<Article>(post,ignoreId:false);
+                    _database.Update<Article>(post);
                 }
             }
         }
@@ -207,7 +207,7 @@ namespace MyWeb.Service.MSSql
                 foreach (var item in data)
                 {
                     item.IsDelete = true;
-                    _database.Update<Comment>(item, ignoreId: false);
+                    _database.Update<Comment>(item);
                 }
             }
         }
@@ -220,7 +220,7 @@ namespace MyWeb.Service.MSSql
                 foreach (var item in categories)
                 {
                     item.IsDelete = true;
-                    _database.Update<Category>(item, ignoreId: false);
+                    _database.Update<Category>(item);
                 }
             }
         }

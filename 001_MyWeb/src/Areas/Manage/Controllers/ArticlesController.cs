@@ -35,7 +35,7 @@ namespace MyWeb.Areas.Manage.Controllers
         {
             // 默认排序规则：置顶优先，Sort 越大越靠前，再按 Id 倒序（最新发布在前）
             query.SetOrderBy("IsTop,Sort,Id");
-            query.OrderDirection = OrderDirection.Descending;
+            query.OrderDirection = OrderDirection.Desc;
             if (query.CreateTimeTo.HasValue)
             {
                 query.CreateTimeTo = query.CreateTimeTo.Value.AddDays(1);

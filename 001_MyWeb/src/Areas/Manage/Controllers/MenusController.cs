@@ -18,9 +18,9 @@ namespace MyWeb.Areas.Manage.Controllers
 
         public ActionResult Index()
         {
-            var query = new MenuQuery() { OrderDirection = OrderDirection.ASC };
+            var query = new MenuQuery() { OrderDirection = OrderDirection.Asc };
             query.SetOrderBy("Sort,Id");
-            var list = _baseService.Query(query);
+            var list = _baseService.Query<Menu>(query);
             return View(list);
         }
 

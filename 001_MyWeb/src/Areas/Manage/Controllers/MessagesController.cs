@@ -21,7 +21,7 @@ namespace MyWeb.Areas.Manage.Controllers
 
         public ActionResult Index(MessageQuery query)
         {
-            var list = _baseService.PagedQuery(query);
+            var list = _baseService.PagedQuery<Message>(query);
             ViewBag.Query = query;
             return View(list);
         }
@@ -42,7 +42,7 @@ namespace MyWeb.Areas.Manage.Controllers
             item.UserId = Service.UserState.Info.Id;
 
             int[] userIdArray = null;
-            if (item.Type == EnumMessageType.私信)
+            if (item.Type == EnumMessageType.Private)
             {
                 userIdArray = userIds.Split(',').Select(x => Convert.ToInt32(x)).ToArray();
             }

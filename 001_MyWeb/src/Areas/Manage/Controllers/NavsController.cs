@@ -25,7 +25,7 @@ namespace MyWeb.Areas.Manage.Controllers
         public ActionResult Index(NavQuery query)
         {
             query.SetOrderBy("Sort");
-            var list = _baseService.Query(query);
+            var list = _baseService.Query<Nav>(query);
             return View(list);
         }
 
@@ -45,7 +45,7 @@ namespace MyWeb.Areas.Manage.Controllers
                     Sort = 50
                 };
             }
-            ViewBag.Categories = _baseService.Query(new CategoryQuery());
+            ViewBag.Categories = _baseService.Query<Category>(new CategoryQuery());
             this.SetReturnUrl("Navs");
             return View(item);
         }

@@ -124,7 +124,7 @@ namespace MyWeb.Areas.Web.Controllers
         public ActionResult Posts(PostQuery query)
         {
             query.UserId = UserState.Info.Id;
-            var list = _baseService.PagedQuery(query);
+            var list = _baseService.PagedQuery<Post>(query);
             ViewBag.Pagination = Common.PaginationHelper.GetPagination(query.Page, query.PageCount);
             return View(list);
         }
@@ -135,7 +135,7 @@ namespace MyWeb.Areas.Web.Controllers
         public ActionResult Articles(ArticleQuery query)
         {
             query.UserId = UserState.Info.Id;
-            var list = _baseService.PagedQuery(query);
+            var list = _baseService.PagedQuery<Article>(query);
             ViewBag.Query = query;
             ViewBag.Pagination = Common.PaginationHelper.GetPagination(query.Page, query.PageCount);
 
@@ -158,7 +158,7 @@ namespace MyWeb.Areas.Web.Controllers
                     return Redirect("~/Web/Users/Articles");
                 }
             }
-            ViewBag.Categories = _baseService.Query(new CategoryQuery());
+            ViewBag.Categories = _baseService.Query<Category>(new CategoryQuery());
             return View(item);
         }
 
@@ -395,7 +395,7 @@ namespace MyWeb.Areas.Web.Controllers
             }
 
             //查询用户密码
-            var user = _baseService.Query(new UserQuery
+            var user = _baseService.Query<User>(new UserQuery
             {
                 Id = UserState.Info.Id,
                 Password = Common.SecretHelper.MD5Encrypt(request.OldPassword)
@@ -419,7 +419,7 @@ namespace MyWeb.Areas.Web.Controllers
         [HttpPost]
         public ActionResult SignIn()
         {
-            var exps = _baseService.PagedQuery(new ExpRecordQuery { UserId = UserState.Info.Id, Type = EnumExpRecordType.SignIn, PageSize = 1 }).FirstOrDefault();
+            var exps = _baseService.PagedQuery<ExpRecord>(new ExpRecordQuery { UserId = UserState.Info.Id, Type = EnumExpRecordType.SignIn, PageSize = 1 }).FirstOrDefault();
             if (exps != null)
             {
                 if (exps.CreateTime.Value.Date == DateTime.Now.Date)
@@ -488,7 +488,7 @@ namespace MyWeb.Areas.Web.Controllers
         public ActionResult Favorites(FavoriteQuery query)
         {
             query.UserId = UserState.Info.Id;
-            var list = _baseService.PagedQuery(query);
+            var list = _baseService.PagedQuery<Favorite>(query);
             ViewBag.Articles = _baseService.QueryByIds<Article>(list.
                 Where(x => x.ReferenceType == EnumFavoriteReferenceType.Article).Select(x => x.ReferenceId).ToArray());
             ViewBag.Posts = _baseService.QueryByIds<Post>(list.

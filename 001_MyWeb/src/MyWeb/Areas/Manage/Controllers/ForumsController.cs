@@ -1,3 +1,4 @@
+using User = MyWeb.Models.Database.User;
 using MyWeb.Attributes;
 using MyWeb.Extensions;
 using MyWeb.Models;

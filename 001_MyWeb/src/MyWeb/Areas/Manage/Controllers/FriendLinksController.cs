@@ -17,7 +17,7 @@ namespace MyWeb.Areas.Manage.Controllers
         public ActionResult Index(FriendLinkQuery query)
         {
             query.SetOrderBy("Sort,Id");
-            query.OrderDirection = SimpleSql.OrderDirection.ASC;
+            query.OrderDirection = SimpleSql.OrderDirection.Asc;
             var items = _baseService.PagedQuery<FriendLink>(query);
             ViewBag.Query = query;
             return View(items);

@@ -33,7 +33,7 @@ namespace MyWeb.Areas.Manage.Controllers
         public ActionResult Index(PostQuery query)
         {
             query.SetOrderBy("IsTop,Id");
-            query.OrderDirection = OrderDirection.Descending;
+            query.OrderDirection = OrderDirection.Desc;
 
             if (query.CreateTimeTo.HasValue)
             {

@@ -41,7 +41,7 @@ namespace MyWeb.Areas.Manage.Controllers
             {
                 model = _baseService.QueryById<Role>(id);
             }
-            ViewBag.Permissions = _baseService.Query<Permission>(new PermissionQuery{ OrderDirection = OrderDirection.Ascending });
+            ViewBag.Permissions = _baseService.Query<Permission>(new PermissionQuery{ OrderDirection = SimpleSql.OrderDirection.Asc });
             var rolePermissions = new List<RolePermission>();
             if (model.Id.HasValue)
             {

@@ -1,3 +1,4 @@
+using User = MyWeb.Models.Database.User;
 using Common;
 using MyWeb.Extensions;
 using MyWeb.Models;
@@ -224,7 +225,7 @@ namespace MyWeb.Areas.Utility.Controllers
                 LoginId = loginId,
                 Lv = 1,
                 Nickname = nickname,
-                Type = EnumUserType.Manager,
+                Type = EnumUserType.管理员,
                 RegIp = this.GetIPAddress(),
                 Password = SecretHelper.MD5Encrypt(password),
             };

@@ -37,10 +37,10 @@ namespace MyWeb.Areas.Web.Controllers
         {
             var query = new ArticleQuery
             {
-                OrderDirection = OrderDirection.DESC,
+                OrderDirection = OrderDirection.Desc,
                 Page = page.GetValueOrDefault(),
                 PageSize = pageSize.GetValueOrDefault(),
-                Status = EnumArticleStatus.Enable
+                Status = EnumArticleStatus.PUBLISHED
             };
             query.SetOrderBy($"{nameof(Article.IsTop)},{nameof(Article.Sort)},{nameof(Article.Id)}");
             ViewBag.Title = "最新文章";
@@ -64,7 +64,7 @@ namespace MyWeb.Areas.Web.Controllers
                 var m = _baseService.QueryById<Article>(id);
                 if (m != null)
                 {
-                    if (m.Status != EnumArticleStatus.Enable)
+                    if (m.Status != EnumArticleStatus.PUBLISHED)
                     {
                         //如果文章不是启用状态就只允许管理员或者自己查看
                         if (!UserState.IsLogin)
@@ -219,10 +219,10 @@ namespace MyWeb.Areas.Web.Controllers
             var query = new ArticleQuery
             {
                 CategoryId = id,
-                OrderDirection = OrderDirection.DESC,
+                OrderDirection = OrderDirection.Desc,
                 Page = page.GetValueOrDefault(),
                 PageSize = pageSize.GetValueOrDefault(),
-                Status = EnumArticleStatus.Enable
+                Status = EnumArticleStatus.PUBLISHED
             };
             query.SetOrderBy($"{nameof(Article.IsTop)},{nameof(Article.Sort)},{nameof(Article.Id)}");
 
@@ -260,7 +260,7 @@ namespace MyWeb.Areas.Web.Controllers
                 TitleContains = wd,
                 Page = page.GetValueOrDefault(),
                 PageSize = pageSize.GetValueOrDefault(),
-                Status = EnumArticleStatus.Enable
+                Status = EnumArticleStatus.PUBLISHED
             };
             if (!string.IsNullOrEmpty(query.TitleContains))
             {
@@ -370,7 +370,7 @@ namespace MyWeb.Areas.Web.Controllers
                 TagsContains = wd,
                 Page = page.GetValueOrDefault(),
                 PageSize = pageSize.GetValueOrDefault(),
-                Status = EnumArticleStatus.Enable
+                Status = EnumArticleStatus.PUBLISHED
             };
             ViewBag.Title = query.TagsContains;
             ViewBag.Path = query.TagsContains;

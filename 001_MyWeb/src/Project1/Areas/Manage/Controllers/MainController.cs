@@ -34,9 +34,9 @@ namespace MyWeb.Areas.Manage.Controllers
 
         public ActionResult Menu()
         {
-            var query = new MenuQuery() { OrderDirection = OrderDirection.ASC };
+            var query = new MenuQuery() { OrderDirection = SimpleSql.OrderDirection.Asc };
             query.SetOrderBy("Sort,Id");
-            var list = _baseService.Query(query);
+            var list = _baseService.Query<Menu>(query);
             return View(list);
         }
 
@@ -45,18 +45,18 @@ namespace MyWeb.Areas.Manage.Controllers
             ViewBag.User = UserState.User;
             ViewBag.TotalInfo = _userService.GetTotalInfo();
 
-            ViewBag.LastArticle = _baseService.Query(new ArticleQuery()
+            ViewBag.LastArticle = _baseService.Query<Article>(new ArticleQuery()
             {
                 PageSize = 1,
-                Status = EnumArticleStatus.审核通过
+                Status = EnumArticleStatus.PUBLISHED
             }).FirstOrDefault();
-            ViewBag.LastPost = _baseService.Query(new PostQuery()
+            ViewBag.LastPost = _baseService.Query<Post>(new PostQuery()
             {
                 PageSize = 1,
                 IsEnable = true
             }).FirstOrDefault();
             ViewBag.IP = this.GetIPAddress();
-            ViewBag.ArticleStats = _baseService.Query(new ArticleStatQuery()
+            ViewBag.ArticleStats = _baseService.Query<ArticleStat>(new ArticleStatQuery()
             {
                 DateFrom = DateTime.Now.AddDays(-7).Date,
                 DateTo = DateTime.Now.Date.AddDays(1)

@@ -1,3 +1,4 @@
+using User = MyWeb.Models.Database.User;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -123,7 +124,7 @@ namespace MyWeb.Areas.Web.Controllers
                     Password = SecretHelper.MD5Encrypt(request.Password),
                     RegIp = this.GetIPAddress(),
                     Nickname = request.LoginId,
-                    Type = EnumUserType.MEMBER,
+                    Type = EnumUserType.Normal,
                     Exp = 0,
                     Lv = 1
                 };

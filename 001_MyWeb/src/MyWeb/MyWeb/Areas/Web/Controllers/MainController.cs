@@ -46,8 +46,8 @@ namespace MyWeb.Areas.Web.Controllers
             var articleQuery = new ArticleQuery
             {
                 PageSize = 20,
-                Status = EnumArticleStatus.Approved,
-                OrderDirection = SimpleSql.OrderDirection.DESC
+                Status = EnumArticleStatus.PUBLISHED,
+                OrderDirection = SimpleSql.OrderDirection.Desc
             };
             articleQuery.SetOrderBy("IsTop,Sort,Id");
             ViewBag.NewArticles = _baseService.PagedQuery<Article>(articleQuery);
@@ -56,7 +56,7 @@ namespace MyWeb.Areas.Web.Controllers
             var postQuery = new PostQuery
             {
                 PageSize = 12,
-                OrderDirection = SimpleSql.OrderDirection.DESC
+                OrderDirection = SimpleSql.OrderDirection.Desc
             };
             postQuery.SetOrderBy("IsTop,Id");
             var posts = _baseService.PagedQuery<Post>(postQuery);

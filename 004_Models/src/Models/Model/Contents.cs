@@ -1,0 +1,11 @@
+namespace MyWeb.Model
+{
+    /// <summary>
+    /// 内容
+    /// </summary>
+    [SimpleSql.DBTable("Contents")]
+    public class Contents
+    {
+        public int? Id { get; set; }
+    }
+}
