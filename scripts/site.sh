@@ -56,7 +56,8 @@ start()
     nohup dotnet "$sqlserver" "$data" >"$run/logs/sqlserver.log" 2>&1 &
     echo $! >"$run/sqlserver.pid"
     wait_port 1433
-    dotnet "$sqlserver" "$data" --run DBEntities "$webroot/Static/Install/blood.sql"
+    # the blood-donation pages' own database: its schema once
+    [ -f "$data/DBEntities.db" ] || dotnet "$sqlserver" "$data" --run DBEntities "$webroot/App_Data/DBEntities.sql"
     (cd "$run/site" && nohup fastcgi-mono-server4 /applications=/:"$run/site" /socket=tcp:127.0.0.1:9000 \
         /printlog=False >"$run/logs/fastcgi.log" 2>&1 & echo $! >"$run/fastcgi.pid")
     sed "s|SITE_ROOT|$run/site|" "$top/scripts/nginx.conf" >"$run/nginx.conf"

@@ -10,6 +10,10 @@ namespace MyWeb.Models.Database
     {
         public int? Id { get; set; }
 
+        public string Title { get; set; }
+
+        public string MContent { get; set; }
+
         /// <summary>
         /// 发送人Id
         /// </summary>

@@ -55,6 +55,10 @@ namespace MyWeb.Models.Database
     {
         public int? Id { get; set; }
 
+        public string Name { get; set; }
+
+        public string Url { get; set; }
+
         public int? Sort { get; set; }
 
         public bool? IsValid { get; set; }
@@ -72,6 +76,10 @@ namespace MyWeb.Models.Database
     public class Menu
     {
         public int? Id { get; set; }
+
+        public string Name { get; set; }
+
+        public string Url { get; set; }
 
         public int? Sort { get; set; }
     }
@@ -110,6 +118,10 @@ namespace MyWeb.Models.Database
     public class FriendLink
     {
         public int? Id { get; set; }
+
+        public string Name { get; set; }
+
+        public string Url { get; set; }
 
         public int? Sort { get; set; }
 

@@ -7,5 +7,9 @@ namespace MyWeb.Model
     public class Contents
     {
         public int? Id { get; set; }
+
+        public string Title { get; set; }
+
+        public string Content { get; set; }
     }
 }
