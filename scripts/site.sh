@@ -8,7 +8,7 @@ top=$(cd "$(dirname "$0")/.." && pwd)
 run="$top/run"
 data="${MYWEB_DATA:-$run/data}"
 webroot="$top/001_MyWeb/src/MyWeb"
-sqlserver="$top/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll"
+sqlserver="$top/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll"
 
 install_missing()
 {
@@ -27,7 +27,6 @@ install_missing()
 build()
 {
     dotnet build "$top/MyWeb.slnx" -nologo -v q
-    dotnet build "$top/stubs/SqlServer/SqlServer.csproj" -c Release -nologo -v q
 }
 
 wait_port()

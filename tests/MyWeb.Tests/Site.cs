@@ -223,9 +223,10 @@ namespace MyWeb.Tests
                 var client = new SiteClient();
                 if (client.RedirectOf("/") == "/Utility/Install")
                 {
-                    Answers.Add(client.Post("/Utility/Install", new Dictionary<string, string> { { "dbAddress", "127.0.0.1,1433" }, { "dbName", SiteDb.Name }, { "userId", "sa" }, { "password", "MyWeb" } }));
-                    // web.config changed: the site restarts with the new settings
-                    Answers.Add(client.Get("/Utility/Install/Step1"));
+                    // each step that rewrites web.config restarts the site: a request that meets the old one unloading answers 500, and is sent again
+                    Answers.Add(UntilAnswered(() => client.Send(HttpMethod.Post, "/Utility/Install", new Dictionary<string, string> { { "dbAddress", "127.0.0.1,1433" }, { "dbName", SiteDb.Name }, { "userId", "sa" }, { "password", "MyWeb" } })));
+                    System.Threading.Thread.Sleep(2000);
+                    Answers.Add(UntilAnswered(() => client.Send(HttpMethod.Get, "/Utility/Install/Step1")));
                     // the restarted site has Installed=true: the wizard then goes on to Step2
                     for (int i = 0; i < 120 && client.RedirectOf("/Utility/Install") != "/Utility/Install/Step2"; i++)
                     {
@@ -239,6 +240,17 @@ namespace MyWeb.Tests
                 }
                 installed = true;
             }
+        }
+
+        private static string UntilAnswered(Func<HttpResponseMessage> send)
+        {
+            var response = send();
+            for (int i = 0; i < 60 && (int)response.StatusCode >= 500; i++)
+            {
+                System.Threading.Thread.Sleep(500);
+                response = send();
+            }
+            return response.Content.ReadAsStringAsync().Result;
         }
     }
 

@@ -422,14 +422,14 @@ namespace MyWeb.DAL
             {
                 if (transaction != null)
                 {
-                    query.Count = transaction.Connection.GetCount(sql, query, transaction);
+                    query.Count = transaction.Connection.GetCount(sql, parameters, transaction);
                     var parameters1 = sql + query.ToPagedSql();
                     return transaction.Connection.Query<T>(parameters1, parameters, transaction).ToArray();
                 }
                 else {
                     using (var connection = GetDbConnection())
                     {
-                        query.Count = connection.GetCount(sql, query);
+                        query.Count = connection.GetCount(sql, parameters);
                         var parameters1 = sql + query.ToPagedSql();
                         return connection.Query<T>(parameters1, parameters).ToArray();
                     }

@@ -231,7 +231,7 @@ namespace MyWeb.Service.MSSql
         /// <param name="id"></param>
         public void CountCommentQuantity(int id)
         {
-            _database.Execute("update articles set commentquantity = (select count(1) from comments where articleid=@id) where id=@id", new { id = id });
+            _database.Execute("update articles set commentquantity = (select count(1) from comments where articleid=@id and isdelete=0) where id=@id", new { id = id });
         }
 
         /// <summary>
