@@ -163,7 +163,7 @@ namespace MyWeb.Controllers
         public ActionResult logout()
         {
             Session.Clear();
-            return View("index");
+            return View("Index");
         }
         public ActionResult SimpleSearch()
         {

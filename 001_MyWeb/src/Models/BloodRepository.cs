@@ -11,7 +11,7 @@ namespace MyWeb.Models
 {
     public class BloodRepository : IBloodRepository
     {
-        public static DBEntities cx = new DBEntities();
+        public DBEntities cx = new DBEntities();
 
         public List<Event> GetEvents()
         {
