@@ -93,6 +93,8 @@ namespace MyWeb.Models.Database
         public string TagsContains { get; set; }
 
         public DateTime? CreateTimeTo { get; set; }
+
+        public bool? IsDelete { get; set; } = false;
     }
 
     /// <summary>
@@ -218,5 +220,7 @@ namespace MyWeb.Models.Database
         public EnumCommentStatus? Status { get; set; }
 
         public DateTime? CreateTimeTo { get; set; }
+
+        public bool? IsDelete { get; set; } = false;
     }
 }

@@ -77,6 +77,8 @@ namespace MyWeb.Models.Database
         public int? UserId { get; set; }
 
         public bool? IsRead { get; set; }
+
+        public bool? IsDelete { get; set; } = false;
     }
 
     /// <summary>
