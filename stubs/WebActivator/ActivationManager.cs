@@ -11,10 +11,9 @@ using System.Web.Compilation;
 
 namespace WebActivator
 {
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public class PreApplicationStartMethodAttribute : Attribute
+    public abstract class ActivationMethodAttribute : Attribute
     {
-        public PreApplicationStartMethodAttribute(Type type, string methodName)
+        protected ActivationMethodAttribute(Type type, string methodName)
         {
             Type = type;
             MethodName = methodName;
@@ -25,16 +24,19 @@ namespace WebActivator
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public class ApplicationShutdownMethodAttribute : Attribute
+    public class PreApplicationStartMethodAttribute : ActivationMethodAttribute
     {
-        public ApplicationShutdownMethodAttribute(Type type, string methodName)
+        public PreApplicationStartMethodAttribute(Type type, string methodName) : base(type, methodName)
         {
-            Type = type;
-            MethodName = methodName;
         }
+    }
 
-        public Type Type { get; private set; }
-        public string MethodName { get; private set; }
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public class ApplicationShutdownMethodAttribute : ActivationMethodAttribute
+    {
+        public ApplicationShutdownMethodAttribute(Type type, string methodName) : base(type, methodName)
+        {
+        }
     }
 
     public static class ActivationManager
