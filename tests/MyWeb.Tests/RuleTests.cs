@@ -70,6 +70,8 @@ namespace MyWeb.Tests
 
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/Manage/Articles", ""), new HttpResponse(new StringWriter()));
             html = PaginationHelper.GetManagePagination(1, 2);
+            // 留着HttpContext会让ConfigurationManager读web配置：其他测试读不到连接字符串
+            HttpContext.Current = null;
             Assert.DoesNotContain("&laquo;", html);
             Assert.Contains("href=\"/Manage/Articles?Page=2\">2</a>", html);
         }
