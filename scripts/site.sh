@@ -52,15 +52,17 @@ start()
     if [ -f "$data/site.web.config" ]; then
         cp "$data/site.web.config" "$run/site/web.config"
     fi
-    nohup dotnet "$sqlserver" "$data" >"$run/logs/sqlserver.log" 2>&1 &
+    nohup dotnet "$sqlserver" "$data" </dev/null >"$run/logs/sqlserver.log" 2>&1 &
     echo $! >"$run/sqlserver.pid"
     wait_port 1433
     # the blood-donation pages' own database: its schema once
     [ -f "$data/DBEntities.db" ] || dotnet "$sqlserver" "$data" --run DBEntities "$webroot/App_Data/DBEntities.sql"
-    (cd "$run/site" && nohup fastcgi-mono-server4 /applications=/:"$run/site" /socket=tcp:127.0.0.1:9000 \
-        /printlog=False >"$run/logs/fastcgi.log" 2>&1 & echo $! >"$run/fastcgi.pid")
+    # the install wizard rewrites web.config and the site restarts: Mono's polling file watcher lets the answer go out first
+    MONO_MANAGED_WATCHER=enabled nohup fastcgi-mono-server4 /applications=/:"$run/site" /socket=tcp:127.0.0.1:9000 /printlog=False \
+        </dev/null >"$run/logs/fastcgi.log" 2>&1 &
+    echo $! >"$run/fastcgi.pid"
     sed "s|SITE_ROOT|$run/site|" "$top/scripts/nginx.conf" >"$run/nginx.conf"
-    nginx -p "$run" -c "$run/nginx.conf"
+    nginx -p "$run" -c "$run/nginx.conf" </dev/null >"$run/logs/nginx.log" 2>&1
     wait_port 9000
     wait_port 8080
     echo "MyWeb is running at http://127.0.0.1:8080/"

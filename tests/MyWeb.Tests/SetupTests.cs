@@ -14,8 +14,7 @@ namespace MyWeb.Tests
         {
             Assert.Equal(4, InstalledSite.Answers.Count);
             Assert.Contains("\"success\":true", InstalledSite.Answers[0]);
-            // Step1 rewrites web.config: Mono may unload the site before its answer is sent, and the retry finds it done
-            Assert.Matches("\"success\":true|重复安装", InstalledSite.Answers[1]);
+            Assert.Contains("\"success\":true", InstalledSite.Answers[1]);
             Assert.Contains("邮箱格式错误", InstalledSite.Answers[2]);
             Assert.Contains("\"success\":true", InstalledSite.Answers[3]);
 

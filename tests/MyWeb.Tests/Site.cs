@@ -223,9 +223,9 @@ namespace MyWeb.Tests
                 var client = new SiteClient();
                 if (client.RedirectOf("/") == "/Utility/Install")
                 {
-                    // each step that rewrites web.config restarts the site: a request that meets the old one unloading answers 500, and is sent again
+                    // each step that rewrites web.config restarts the site: a request that meets the old one unloading is sent again
                     Answers.Add(UntilAnswered(() => client.Send(HttpMethod.Post, "/Utility/Install", new Dictionary<string, string> { { "dbAddress", "127.0.0.1,1433" }, { "dbName", SiteDb.Name }, { "userId", "sa" }, { "password", "MyWeb" } })));
-                    System.Threading.Thread.Sleep(2000);
+                    System.Threading.Thread.Sleep(4000);
                     Answers.Add(UntilAnswered(() => client.Send(HttpMethod.Get, "/Utility/Install/Step1")));
                     // the restarted site has Installed=true: the wizard then goes on to Step2
                     for (int i = 0; i < 120 && client.RedirectOf("/Utility/Install") != "/Utility/Install/Step2"; i++)
