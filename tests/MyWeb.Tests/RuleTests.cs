@@ -1,6 +1,7 @@
 using Common;
 using SimpleSql;
 using SimpleSql.Extensions;
+using System;
 using System.IO;
 using System.Web;
 using Xunit;
@@ -57,21 +58,43 @@ namespace MyWeb.Tests
             Assert.Equal("Status", provider.ToSingular("Status"));
         }
 
+        /// <summary>
+        /// 在单独的应用程序域里模拟请求：System.Web一启动，Mono的ConfigurationManager就改读web配置，其他测试会读不到连接字符串
+        /// </summary>
+        private static string PaginationFor(string url, int page, int totalPage, bool manage = false)
+        {
+            var domain = AppDomain.CreateDomain("pagination", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var request = (FakeRequest)domain.CreateInstanceAndUnwrap(typeof(FakeRequest).Assembly.FullName, typeof(FakeRequest).FullName);
+                return request.Pagination(url, page, totalPage, manage);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        public class FakeRequest : MarshalByRefObject
+        {
+            public string Pagination(string url, int page, int totalPage, bool manage)
+            {
+                HttpContext.Current = new HttpContext(new HttpRequest("", url, new Uri(url).Query.TrimStart('?')), new HttpResponse(new StringWriter()));
+                return manage ? PaginationHelper.GetManagePagination(page, totalPage) : PaginationHelper.GetPagination(page, totalPage);
+            }
+        }
+
         [Fact]
         public void PaginationKeepsQueryAndMarksCurrentPage()
         {
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/Articles/Search?wd=a&page=2", "wd=a&page=2"), new HttpResponse(new StringWriter()));
-            Assert.Equal(string.Empty, PaginationHelper.GetPagination(1, 1));
+            Assert.Equal(string.Empty, PaginationFor("http://localhost/Articles", 1, 1));
 
-            var html = PaginationHelper.GetPagination(2, 3);
+            var html = PaginationFor("http://localhost/Articles/Search?wd=a&page=2", 2, 3);
             Assert.Contains("href=\"/Articles/Search?wd=a&amp;Page=1\"><span aria-hidden=\"true\">&laquo;", html);
             Assert.Contains("class=\"page-item active\"><a class=\"page-link\" href=\"/Articles/Search?wd=a&amp;Page=2\">2</a>", html);
             Assert.Contains("Page=3\"><span aria-hidden=\"true\">&raquo;", html);
 
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/Manage/Articles", ""), new HttpResponse(new StringWriter()));
-            html = PaginationHelper.GetManagePagination(1, 2);
-            // 留着HttpContext会让ConfigurationManager读web配置：其他测试读不到连接字符串
-            HttpContext.Current = null;
+            html = PaginationFor("http://localhost/Manage/Articles", 1, 2, true);
             Assert.DoesNotContain("&laquo;", html);
             Assert.Contains("href=\"/Manage/Articles?Page=2\">2</a>", html);
         }
