@@ -2,9 +2,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using Xunit;
@@ -80,23 +77,13 @@ namespace MyWeb.Tests
         /// </summary>
         private static Tuple<HttpStatusCode, string> Upload(SiteClient client, string path, string field, string fileName, byte[] bytes)
         {
-            using (var http = new HttpClient(new HttpClientHandler { CookieContainer = client.Cookies, AllowAutoRedirect = false }) { BaseAddress = new Uri(SiteClient.BaseUrl) })
-            {
-                var content = new MultipartFormDataContent();
-                content.Add(bytes == null ? (HttpContent)new StringContent("x") : new ByteArrayContent(bytes), field, fileName);
-                var response = http.PostAsync(path, content).Result;
-                return Tuple.Create(response.StatusCode, response.Content.ReadAsStringAsync().Result);
-            }
+            var response = client.PostMultipart(path, new Dictionary<string, string>(), field, new ByteArrayContent(bytes), fileName);
+            return Tuple.Create(response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
 
         private static byte[] Png()
         {
-            using (var image = new Bitmap(4, 4))
-            using (var stream = new MemoryStream())
-            {
-                image.Save(stream, ImageFormat.Png);
-                return stream.ToArray();
-            }
+            return SiteClient.Png(4, 4);
         }
 
         [Fact]

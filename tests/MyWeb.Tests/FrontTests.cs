@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -57,21 +56,7 @@ namespace MyWeb.Tests
         /// </summary>
         private static JObject PostWithImage(SiteClient client, string path, Dictionary<string, string> form, string fileField, int width, int height)
         {
-            var content = new MultipartFormDataContent();
-            foreach (var item in form)
-            {
-                content.Add(new StringContent(item.Value), item.Key);
-            }
-            using (var image = new Bitmap(width, height))
-            using (var stream = new MemoryStream())
-            {
-                image.Save(stream, ImageFormat.Png);
-                content.Add(new ByteArrayContent(stream.ToArray()), fileField, "image.png");
-            }
-            using (var http = new HttpClient(new HttpClientHandler { CookieContainer = client.Cookies }) { BaseAddress = new Uri(SiteClient.BaseUrl) })
-            {
-                return JObject.Parse(http.PostAsync(path, content).Result.Content.ReadAsStringAsync().Result);
-            }
+            return SiteClient.Json(path, client.PostMultipart(path, form, fileField, new ByteArrayContent(SiteClient.Png(width, height))));
         }
 
         private static int Unread(string html)

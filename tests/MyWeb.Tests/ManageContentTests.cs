@@ -2,11 +2,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO;
 using System.Linq;
-using System.Net.Http;
 using Xunit;
 
 namespace MyWeb.Tests
@@ -37,35 +33,7 @@ namespace MyWeb.Tests
         /// </summary>
         private static JObject Submit(SiteClient client, string path, IEnumerable<KeyValuePair<string, string>> fields, string fileField = null)
         {
-            HttpContent content;
-            if (fileField == null)
-            {
-                content = new FormUrlEncodedContent(fields);
-            }
-            else
-            {
-                var multipart = new MultipartFormDataContent();
-                foreach (var field in fields)
-                {
-                    multipart.Add(new StringContent(field.Value), field.Key);
-                }
-                var image = new MemoryStream();
-                new Bitmap(8, 8).Save(image, ImageFormat.Png);
-                multipart.Add(new ByteArrayContent(image.ToArray()), fileField, "a.png");
-                content = multipart;
-            }
-            using (var http = new HttpClient(new HttpClientHandler { CookieContainer = client.Cookies }) { BaseAddress = new Uri(SiteClient.BaseUrl) })
-            {
-                var body = http.PostAsync(path, content).Result.Content.ReadAsStringAsync().Result;
-                try
-                {
-                    return JObject.Parse(body);
-                }
-                catch (Exception)
-                {
-                    throw new Exception(path + " did not answer JSON:\n" + body);
-                }
-            }
+            return fileField == null ? client.PostJson(path, fields) : SiteClient.Json(path, client.PostMultipart(path, fields, fileField));
         }
 
         private static Dictionary<string, string> Form(params string[] pairs)

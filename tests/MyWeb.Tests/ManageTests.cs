@@ -2,9 +2,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using Xunit;
@@ -103,44 +100,33 @@ namespace MyWeb.Tests
             var categoryId = NewCategory(admin, NewName());
             var title = NewName();
             Assert.Contains("新增文章", admin.Get("/Manage/Articles/Edit"));
-            using (var http = new HttpClient(new HttpClientHandler { CookieContainer = admin.Cookies }) { BaseAddress = new Uri(SiteClient.BaseUrl) })
-            using (var form = new MultipartFormDataContent())
-            using (var image = new Bitmap(300, 200))
-            using (var png = new MemoryStream())
-            {
-                image.Save(png, ImageFormat.Png);
-                foreach (var field in new Dictionary<string, string> { { "Title", title }, { "CategoryId", categoryId.ToString() }, { "AContent", "<p>内容</p>" }, { "Status", "2" } })
-                {
-                    form.Add(new StringContent(field.Value), field.Key);
-                }
-                form.Add(new ByteArrayContent(png.ToArray()), "CoverImgFile", "cover.png");
-                var result = JObject.Parse(http.PostAsync("/Manage/Articles/Edit", form).Result.Content.ReadAsStringAsync().Result);
-                Assert.True((bool)result["success"], result.ToString());
-                var id = (int)result["data"]["Id"];
-                var cover = (string)Db("SELECT CoverImg FROM Articles WHERE Id=@id", id);
-                Assert.StartsWith("/Files/", cover);
+            var form = new Dictionary<string, string> { { "Title", title }, { "CategoryId", categoryId.ToString() }, { "AContent", "<p>内容</p>" }, { "Status", "2" } };
+            var result = SiteClient.Json("/Manage/Articles/Edit", admin.PostMultipart("/Manage/Articles/Edit", form, "CoverImgFile", new ByteArrayContent(SiteClient.Png(300, 200)), "cover.png"));
+            Assert.True((bool)result["success"], result.ToString());
+            var id = (int)result["data"]["Id"];
+            var cover = (string)Db("SELECT CoverImg FROM Articles WHERE Id=@id", id);
+            Assert.StartsWith("/Files/", cover);
 
-                var second = NewArticle(admin, categoryId, title + "b");
-                Assert.Null(Db("SELECT CoverImg FROM Articles WHERE Id=@id", second) as string);
-                var edited = admin.PostJson("/Manage/Articles/Edit", new Dictionary<string, string> { { "Id", second.ToString() }, { "AContent", "<p><img src=\"" + cover + "\" /></p>" } });
-                Assert.True((bool)edited["success"], edited.ToString());
-                Assert.StartsWith("/Files/images/", (string)Db("SELECT CoverImg FROM Articles WHERE Id=@id", second));
-                Assert.Equal(title + "b", (string)Db("SELECT Title FROM Articles WHERE Id=@id", second));
+            var second = NewArticle(admin, categoryId, title + "b");
+            Assert.Null(Db("SELECT CoverImg FROM Articles WHERE Id=@id", second) as string);
+            var edited = admin.PostJson("/Manage/Articles/Edit", new Dictionary<string, string> { { "Id", second.ToString() }, { "AContent", "<p><img src=\"" + cover + "\" /></p>" } });
+            Assert.True((bool)edited["success"], edited.ToString());
+            Assert.StartsWith("/Files/images/", (string)Db("SELECT CoverImg FROM Articles WHERE Id=@id", second));
+            Assert.Equal(title + "b", (string)Db("SELECT Title FROM Articles WHERE Id=@id", second));
 
-                var list = admin.Get("/Manage/Articles?TitleContains=" + title + "&CategoryId=" + categoryId);
-                Assert.Contains(">" + title + "</a>", list);
-                Assert.Contains(">" + title + "b</a>", list);
-                Assert.Contains("/Manage/Articles/Edit/" + id, list);
-                Assert.Contains(title, admin.Get("/Manage/Articles/Edit/" + id));
+            var list = admin.Get("/Manage/Articles?TitleContains=" + title + "&CategoryId=" + categoryId);
+            Assert.Contains(">" + title + "</a>", list);
+            Assert.Contains(">" + title + "b</a>", list);
+            Assert.Contains("/Manage/Articles/Edit/" + id, list);
+            Assert.Contains(title, admin.Get("/Manage/Articles/Edit/" + id));
 
-                var commentId = Comment(new SiteClient(), id, 0);
-                SiteDb.Execute("INSERT INTO Favorites (UserId, ReferenceId, ReferenceType) VALUES (1, @id, 1)", new SqlParameter("@id", id));
-                Assert.True((bool)admin.PostJson("/Manage/Articles/Delete/" + id, new Dictionary<string, string>())["success"]);
-                Assert.True((bool)Db("SELECT IsDelete FROM Articles WHERE Id=@id", id));
-                Assert.True((bool)Db("SELECT IsDelete FROM Comments WHERE Id=@id", commentId));
-                Assert.True((bool)Db("SELECT ReferenceIsDelete FROM Favorites WHERE ReferenceId=@id AND ReferenceType=1", id));
-                Assert.False((bool)Db("SELECT IsDelete FROM Articles WHERE Id=@id", second));
-            }
+            var commentId = Comment(new SiteClient(), id, 0);
+            SiteDb.Execute("INSERT INTO Favorites (UserId, ReferenceId, ReferenceType) VALUES (1, @id, 1)", new SqlParameter("@id", id));
+            Assert.True((bool)admin.PostJson("/Manage/Articles/Delete/" + id, new Dictionary<string, string>())["success"]);
+            Assert.True((bool)Db("SELECT IsDelete FROM Articles WHERE Id=@id", id));
+            Assert.True((bool)Db("SELECT IsDelete FROM Comments WHERE Id=@id", commentId));
+            Assert.True((bool)Db("SELECT ReferenceIsDelete FROM Favorites WHERE ReferenceId=@id AND ReferenceType=1", id));
+            Assert.False((bool)Db("SELECT IsDelete FROM Articles WHERE Id=@id", second));
         }
 
         [Fact]

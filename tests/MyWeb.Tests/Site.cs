@@ -79,9 +79,32 @@ namespace MyWeb.Tests
         /// <summary>
         /// 提交表单，返回 {success, message, data}
         /// </summary>
-        public JObject PostJson(string path, IDictionary<string, string> form)
+        public JObject PostJson(string path, IEnumerable<KeyValuePair<string, string>> form)
         {
-            var body = Post(path, form);
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new FormUrlEncodedContent(form) };
+            return Json(path, client.SendAsync(request).Result);
+        }
+
+        /// <summary>
+        /// 像浏览器一样提交multipart表单：同名字段可重复，可带一个文件（默认一张8x8的png图片）
+        /// </summary>
+        public HttpResponseMessage PostMultipart(string path, IEnumerable<KeyValuePair<string, string>> fields, string fileField = null, HttpContent file = null, string fileName = "image.png")
+        {
+            var content = new MultipartFormDataContent();
+            foreach (var field in fields)
+            {
+                content.Add(new StringContent(field.Value), field.Key);
+            }
+            if (fileField != null)
+            {
+                content.Add(file ?? new ByteArrayContent(Png(8, 8)), fileField, fileName);
+            }
+            return client.PostAsync(path, content).Result;
+        }
+
+        public static JObject Json(string path, HttpResponseMessage response)
+        {
+            var body = response.Content.ReadAsStringAsync().Result;
             try
             {
                 return JObject.Parse(body);
@@ -89,6 +112,19 @@ namespace MyWeb.Tests
             catch (Exception)
             {
                 throw new Exception(path + " did not answer JSON:\n" + body);
+            }
+        }
+
+        /// <summary>
+        /// 一张width x height的png图片
+        /// </summary>
+        public static byte[] Png(int width, int height)
+        {
+            using (var image = new Bitmap(width, height))
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, ImageFormat.Png);
+                return stream.ToArray();
             }
         }
 
