@@ -80,7 +80,6 @@ stop()
             rm -f "$run/$name.pid"
         fi
     done
-    pkill -f "fastcgi-mono-server4.*$run/site" 2>/dev/null || true
     rm -f "$run/nginx.pid"
 }
 
