@@ -48,14 +48,12 @@ namespace MyWeb.Tests
         }
 
         /// <summary>
-        /// 管理员：Type含admin的Users行
+        /// 管理员：DBEntities.sql 自带的Users行（admin / admin123）
         /// </summary>
         private static SiteClient Admin()
         {
-            var name = NewName();
-            Db("INSERT INTO Users (username, Password, FullName, Email, Blood, Type, Cell) VALUES (@n, 'secret1', @n, @e, 'O+', 'admin', '1')", new SqlParameter("@n", name), new SqlParameter("@e", name + "@mail.example"));
             var client = new SiteClient();
-            Assert.Equal("/Home/AdminDashboard", LogIn(client, name));
+            Assert.Equal("/Home/AdminDashboard", LogIn(client, "admin", "admin123"));
             return client;
         }
 

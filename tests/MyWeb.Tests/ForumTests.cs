@@ -138,8 +138,7 @@ namespace MyWeb.Tests
         public void J17_WriteAndEditPost()
         {
             var client = new SiteClient();
-            var loginId = client.RegisterNewUser();
-            SetLv(loginId, 3);
+            client.RegisterNewUser();
             var forumId = NewForum(prefix);
             Assert.Contains("name=\"PContent\"", client.Get("/Forums/Edit?forumId=" + forumId));
 

@@ -109,10 +109,15 @@ namespace MyWeb.Tests
             var ad = "<b>" + NewName() + "</b>";
             Assert.True((bool)admin.PostJson("/Manage/Advertisements/Edit", Form("Id", id, "AContent", ad, "IsEnable", "true"))["success"]);
             Assert.Contains(ad, new SiteClient().Get("/Main/Index"));
+            var contentTop = SiteClient.Find(admin.Get("/Manage/Advertisements"), "<td>(\\d+)</td>\\s*<td>Content_Top</td>");
+            var article = "/Articles/Content/" + Db("insert into Articles (Title, AContent, Status) output inserted.Id values (@p0, N'<p>内容</p>', 2)", NewName());
+            Assert.True((bool)admin.PostJson("/Manage/Advertisements/Edit", Form("Id", contentTop, "AContent", "<i>" + ad + "</i>", "IsEnable", "true"))["success"]);
+            Assert.Matches("<i>" + ad + "</i>\\s*<h1>", new SiteClient().Get(article));
 
             Assert.True((bool)admin.PostJson("/Manage/Advertisements/Edit", Form("Id", id, "AContent", ad, "IsEnable", "false"))["success"]);
             Assert.DoesNotContain(ad, new SiteClient().Get("/Main/Index"));
             admin.PostJson("/Manage/Advertisements/Edit", Form("Id", id, "AContent", "", "IsEnable", "false"));
+            admin.PostJson("/Manage/Advertisements/Edit", Form("Id", contentTop, "AContent", "", "IsEnable", "false"));
         }
 
         [Fact]
@@ -142,9 +147,12 @@ namespace MyWeb.Tests
             var id = (int)result["data"]["Id"];
             Assert.Matches("<img src=\"/Files/[^\"]+\" alt=\"\" height=\"30\" />\\s*</td>\\s*<td>" + name, admin.Get("/Manage/Forums"));
             Assert.Contains("name=\"ForumManagerUserIds\" value=\"" + adminId + "\"", admin.Get("/Manage/Forums/Edit/" + id));
+            Assert.Contains(name, new SiteClient().Get("/Forums"));
 
             Assert.True((bool)admin.PostJson("/Manage/Forums/Delete/" + id, Form())["success"]);
             Assert.True(IsDeleted("Forums", id));
+            Assert.DoesNotContain(name, new SiteClient().Get("/Forums"));
+            Assert.Equal("/Forums", new SiteClient().RedirectOf("/Forums/Posts?forumId=" + id));
         }
 
         [Fact]
@@ -198,6 +206,8 @@ namespace MyWeb.Tests
         public void DeletingAPostMarksItsRepliesAndFavoritesDeleted()
         {
             var id = NewPost(NewName());
+            var forumPage = "/Forums/Posts?forumId=" + Db("select ForumId from Posts where Id=@p0", id);
+            Assert.Contains("<td><a href=\"/Forums/Detail/" + id + "\"", new SiteClient().Get(forumPage));
             var reply = NewReply(id, null);
             var child = NewReply(id, reply);
             var favorite = Convert.ToInt32(Db("insert into Favorites (UserId, ReferenceId, ReferenceType) output inserted.Id values (@p0, @p1, 2)", UserId(SiteClient.AdminLoginId), id));
@@ -207,6 +217,7 @@ namespace MyWeb.Tests
             Assert.True(IsDeleted("PostComments", reply));
             Assert.True(IsDeleted("PostComments", child));
             Assert.True(Convert.ToBoolean(Db("select ReferenceIsDelete from Favorites where Id=@p0", favorite)));
+            Assert.DoesNotContain("<td><a href=\"/Forums/Detail/" + id + "\"", new SiteClient().Get(forumPage));
         }
 
         [Fact]
@@ -224,6 +235,11 @@ namespace MyWeb.Tests
             Assert.True(IsDeleted("PostComments", top) && IsDeleted("PostComments", below) && IsDeleted("PostComments", deeper));
             Assert.False(IsDeleted("PostComments", sibling));
             Assert.Equal(1, Convert.ToInt32(Db("select CommentQuantity from Posts where Id=@p0", id)));
+            var page = new SiteClient().Get("/Forums/Detail/" + id);
+            Assert.Contains("id=\"comment-" + sibling + "\"", page);
+            Assert.DoesNotContain("id=\"comment-" + top + "\"", page);
+            Assert.DoesNotContain("id=\"comment-" + below + "\"", page);
+            Assert.DoesNotContain("id=\"comment-" + deeper + "\"", page);
         }
 
         [Fact]

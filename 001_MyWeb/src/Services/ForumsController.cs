@@ -236,7 +236,7 @@ namespace MyWeb.Areas.Web.Controllers
                         }
                     }
                 }
-                if (_postService.UserTodayPostCount(UserState.Info.Id.Value) >= userLv)
+                if (request.Id == null && _postService.UserTodayPostCount(UserState.Info.Id.Value) >= userLv)
                 {
                     return this.Fail("达到Lv" + userLv + "会员每日发帖数量限制");
                 }

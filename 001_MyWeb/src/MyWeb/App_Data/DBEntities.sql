@@ -20,3 +20,4 @@ CREATE TABLE [dbo].[Comments] (
     [performance] nvarchar(50) NULL,
     [comment1] nvarchar(max) NULL
 );
+INSERT INTO [dbo].[Users] ([username], [Password], [FullName], [Email], [Blood], [Type], [Cell]) VALUES ('admin', 'admin123', 'Administrator', 'admin@mail.example', 'O+', 'admin', '1');

@@ -154,6 +154,7 @@ namespace MyWeb.Models.Database
 
     public class CategoryQuery : SimpleSql.Query
     {
+        public bool? IsDelete { get; set; } = false;
     }
 
     /// <summary>

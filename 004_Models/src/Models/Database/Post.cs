@@ -49,6 +49,8 @@ namespace MyWeb.Models.Database
     public class ForumQuery : SimpleSql.Query
     {
         public bool? IsEnable { get; set; }
+
+        public bool? IsDelete { get; set; } = false;
     }
 
     /// <summary>
@@ -176,6 +178,8 @@ namespace MyWeb.Models.Database
         public string TitleContains { get; set; }
 
         public DateTime? CreateTimeTo { get; set; }
+
+        public bool? IsDelete { get; set; } = false;
     }
 
     /// <summary>
@@ -221,5 +225,7 @@ namespace MyWeb.Models.Database
         public int? ParentId { get; set; }
 
         public DateTime? CreateTimeTo { get; set; }
+
+        public bool? IsDelete { get; set; } = false;
     }
 }
