@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using Xunit;
@@ -14,6 +15,7 @@ namespace MyWeb.Tests
         public int? Score { get; set; }
         public bool? IsTop { get; set; }
         public DateTime? CreateTime { get; set; }
+        public string Status { get; set; }
     }
 
     public class NoteQuery : SimpleSql.Query
@@ -29,6 +31,7 @@ namespace MyWeb.Tests
     {
         public string TitleContains { get; set; }
         public int? Score { get; set; }
+        public string Status { get; set; }
     }
 
     /// <summary>
@@ -43,7 +46,7 @@ namespace MyWeb.Tests
         {
             try
             {
-                new SimpleSql.SqlServerDataProvider().Execute("CREATE TABLE Notes (Id int IDENTITY(1,1) PRIMARY KEY, Title nvarchar(100) NULL, Score int NULL, IsTop bit NULL DEFAULT (0), CreateTime datetime NULL DEFAULT (getdate()))");
+                new SimpleSql.SqlServerDataProvider().Execute("CREATE TABLE Notes (Id int IDENTITY(1,1) PRIMARY KEY, Title nvarchar(100) NULL, Score int NULL, IsTop bit NULL DEFAULT (0), CreateTime datetime NULL DEFAULT (getdate()), Status nvarchar(20) NULL)");
             }
             catch (SqlException)
             {
@@ -143,6 +146,61 @@ namespace MyWeb.Tests
             Assert.Equal(10, dal.Query<Note>(new DalNoteQuery { Id = notes[2].Id }).Single().Score);
             dal.Delete<Note>(new DalNoteQuery { Score = 10 });
             Assert.Equal(2, dal.ExecuteScalar<int>("SELECT COUNT(1) FROM Notes WHERE Title LIKE @t", new { t = prefix + "%" }));
+        }
+
+        [Fact]
+        public void DapperProviderKeepsConditionsEndingInSAndQueriesAllWithoutQuery()
+        {
+            var dal = new MyWeb.DAL.SqlServerDataProvider();
+            foreach (var status in new[] { "a", "b", "c" })
+            {
+                dal.Insert(new Note { Title = prefix, Status = status });
+            }
+            Assert.Single(dal.Query<Note>(new DalNoteQuery { TitleContains = prefix, Status = "b" }));
+            dal.Delete<Note>(new DalNoteQuery { TitleContains = prefix, Status = "a" });
+            var query = new DalNoteQuery { TitleContains = prefix, OrderBy = "Status desc,Id", OrderDirection = MyWeb.Models.OrderDirection.Asc };
+            Assert.Equal(new[] { "c", "b" }, dal.Query<Note>(query).Select(x => x.Status));
+            Assert.Equal(dal.ExecuteScalar<int>("SELECT COUNT(1) FROM Notes"), dal.Query<Note>(tableName: "Notes").Count());
+        }
+
+        [Fact]
+        public void OrderByWithDirectionsAndArraysNoRowOrSomeColumnsInRawSql()
+        {
+            var notes = InsertNotes(1, 2, 2);
+            var query = new NoteQuery { TitleContains = prefix, OrderDirection = SimpleSql.OrderDirection.Asc };
+            query.SetOrderBy("Score desc, Id");
+            Assert.Equal(new[] { notes[1].Id, notes[2].Id, notes[0].Id }, db.Query<Note>(query).Select(x => x.Id));
+            query.SetOrderBy("Id desc");
+            Assert.Equal(notes[2].Id, db.Query<Note>(query).First().Id);
+            var ids = new { ids = new[] { notes[0].Id, notes[1].Id } };
+            Assert.Equal(2, db.Execute("UPDATE Notes SET Score=5 WHERE Id IN @ids", ids));
+            Assert.Equal(2, db.ExecuteScalar<int>("SELECT COUNT(1) FROM Notes WHERE Score=5 AND Id IN @ids", ids));
+            Assert.Equal(0, db.ExecuteScalar<int>("SELECT Score FROM Notes WHERE Id=0"));
+            Assert.Null(db.Query<Note>("SELECT Id, Title FROM Notes WHERE Id=@Id", new { notes[0].Id }).Single().Score);
+        }
+
+        [Fact]
+        public void TransactionsRunOnTheirConnectionAndCloseIt()
+        {
+            IDbConnection connection;
+            using (var tran = db.BeginTransaction())
+            {
+                connection = tran.Connection;
+                db.Insert(new Note { Title = prefix }, tran);
+                Assert.Single(db.Query<Note>(new NoteQuery { TitleContains = prefix }, tran));
+            }
+            Assert.Equal(ConnectionState.Closed, connection.State);
+            Assert.Empty(db.Query<Note>(new NoteQuery { TitleContains = prefix }));
+
+            var dal = new MyWeb.DAL.SqlServerDataProvider();
+            using (var tran = dal.BeginTransaction())
+            {
+                connection = tran.Connection;
+                dal.Insert(new Note { Title = prefix }, transaction: tran);
+                tran.Commit();
+                Assert.Equal(ConnectionState.Closed, connection.State);
+            }
+            Assert.Single(db.Query<Note>(new NoteQuery { TitleContains = prefix }));
         }
     }
 }

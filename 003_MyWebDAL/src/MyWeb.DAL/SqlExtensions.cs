@@ -27,7 +27,7 @@ namespace MyWeb.DAL
                     var orderBys = query.OrderBy.Split(',').Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
                     if (orderBys.Any())
                     {
-                        var orderbysql = orderBys.Aggregate(string.Empty, (current, orderBy) => current + ("[" + orderBy.Trim().Replace("]", "]]") + "] " + (query.OrderDirection == OrderDirection.Desc ? "desc" : string.Empty) + ","));
+                        var orderbysql = orderBys.Aggregate(string.Empty, (current, orderBy) => current + SimpleSql.Extensions.SqlExtensions.GetOrderByItem(orderBy, query.OrderDirection == OrderDirection.Desc ? "desc" : string.Empty) + ",");
                         orderbysql = orderbysql.Trim(',');
                         sql += (" order by " + orderbysql);
                     }
@@ -38,7 +38,7 @@ namespace MyWeb.DAL
                 }
                 else
                 {
-                    sql += (" order by [" + query.OrderBy.Replace("]", "]]") + "] " + (query.OrderDirection == OrderDirection.Desc ? "desc" : string.Empty));
+                    sql += (" order by " + SimpleSql.Extensions.SqlExtensions.GetOrderByItem(query.OrderBy, query.OrderDirection == OrderDirection.Desc ? "desc" : string.Empty));
                 }
             }
             else

@@ -7,6 +7,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
+using SqlServerTransaction = SimpleSql.SqlServerTransaction;
 
 namespace MyWeb.DAL
 {
@@ -28,7 +29,7 @@ namespace MyWeb.DAL
         public T[] Query<T>(string sql, object param = null, IDbTransaction transaction = null, bool buffered = true, int? commandTimeout = default(int?), CommandType? commandType = default(CommandType?))
         {
             if(transaction!=null)
-                return transaction.Connection.Query<T>(sql, param, transaction, buffered, commandTimeout, commandType).ToArray();
+                return transaction.Connection.Query<T>(sql, param, SqlServerTransaction.GetSqlTransaction(transaction), buffered, commandTimeout, commandType).ToArray();
             using (var connection = GetDbConnection())
                 return connection.Query<T>(sql, param, buffered: buffered, commandTimeout: commandTimeout, commandType: commandType).ToArray();
         }
@@ -98,9 +99,9 @@ namespace MyWeb.DAL
                         whereSql.Add(colname + " <= @" + name);
                         parameters.Add("@" + name, piv);
                     }
-                    else if (name.EndsWith("s"))
+                    else if (name.EndsWith("s") && piv is Array)
                     {
-                        //以s结尾的对应in
+                        //以s结尾的数组对应in
                         if (piv is Array)
                         {
                             var ids = (piv as int?[]).Where(x => x.HasValue).ToArray();
@@ -138,7 +139,7 @@ namespace MyWeb.DAL
             try
             {
                 if(transaction!=null)
-                    transaction.Connection.Execute(sql, parameters, transaction);
+                    transaction.Connection.Execute(sql, parameters, SqlServerTransaction.GetSqlTransaction(transaction));
                 else
                     using (var connection = GetDbConnection())
                         connection.Execute(sql, parameters);
@@ -210,14 +211,14 @@ namespace MyWeb.DAL
             {
                 T result;
                 if (transaction != null)
-                    result = transaction.Connection.Query<T>(sql, model, transaction).FirstOrDefault();
+                    result = transaction.Connection.Query<T>(sql, model, SqlServerTransaction.GetSqlTransaction(transaction)).FirstOrDefault();
                 else
                     using (var connection = GetDbConnection())
                         result = connection.Query<T>(sql, model).FirstOrDefault();
                 if (result != null)
                 {
                     var type1 = result.GetType();
-                    var properties = type.GetProperties();
+                    var properties = type1.GetProperties();
                     var p1 = type1.GetProperties();
                     for (int i = 0; i < properties.Length; i++)
                     {
@@ -235,7 +236,7 @@ namespace MyWeb.DAL
         public IDbTransaction BeginTransaction()
         {
             var connection = GetDbConnection();
-            return connection.BeginTransaction();
+            return new SqlServerTransaction(connection);
         }
 
         /// <summary>
@@ -248,7 +249,7 @@ namespace MyWeb.DAL
         {
             if (transaction != null)
             {
-                return transaction.Connection.Execute(sql, param, transaction, commandTimeout, commandType);
+                return transaction.Connection.Execute(sql, param, SqlServerTransaction.GetSqlTransaction(transaction), commandTimeout, commandType);
             }
             else
             {
@@ -263,7 +264,7 @@ namespace MyWeb.DAL
         {
             if (transaction != null)
             {
-                return transaction.Connection.ExecuteScalar<T>(sql, param, transaction, commandTimeout, commandType);
+                return transaction.Connection.ExecuteScalar<T>(sql, param, SqlServerTransaction.GetSqlTransaction(transaction), commandTimeout, commandType);
             }
             else
             {
@@ -281,7 +282,7 @@ namespace MyWeb.DAL
         {
             if (transaction != null)
             {
-                return transaction.Connection.ExecuteScalar<DateTime>("select getdate()", transaction: transaction);
+                return transaction.Connection.ExecuteScalar<DateTime>("select getdate()", transaction: SqlServerTransaction.GetSqlTransaction(transaction));
             }
             else
             {
@@ -303,9 +304,9 @@ namespace MyWeb.DAL
         {
             if (transaction != null)
             {
-                query.Count = transaction.Connection.GetCount(sql, query, transaction);
+                query.Count = transaction.Connection.GetCount(sql, query, SqlServerTransaction.GetSqlTransaction(transaction));
                 var parameters = sql + query.ToPagedSql();
-                return transaction.Connection.Query<T>(parameters, query, transaction).ToArray();
+                return transaction.Connection.Query<T>(parameters, query, SqlServerTransaction.GetSqlTransaction(transaction)).ToArray();
             }
             using (var connection = GetDbConnection())
             {
@@ -338,6 +339,8 @@ namespace MyWeb.DAL
                 }
             }
 
+            //未指定查询条件时查询全部
+            query = query ?? new Query { PageSize = int.MaxValue };
             //查询条件
             var whereSql = new List<string>();
             //参数
@@ -381,9 +384,9 @@ namespace MyWeb.DAL
                         whereSql.Add(colname + " <= @" + name);
                         parameters.Add("@" + name, piv);
                     }
-                    else if (name.EndsWith("s"))
+                    else if (name.EndsWith("s") && piv is Array)
                     {
-                        //以s结尾的对应in
+                        //以s结尾的数组对应in
                         if (piv is Array)
                         {
                             var ids = (piv as int?[]).Where(x =>x.HasValue).ToArray();
@@ -422,9 +425,9 @@ namespace MyWeb.DAL
             {
                 if (transaction != null)
                 {
-                    query.Count = transaction.Connection.GetCount(sql, parameters, transaction);
+                    query.Count = transaction.Connection.GetCount(sql, parameters, SqlServerTransaction.GetSqlTransaction(transaction));
                     var parameters1 = sql + query.ToPagedSql();
-                    return transaction.Connection.Query<T>(parameters1, parameters, transaction).ToArray();
+                    return transaction.Connection.Query<T>(parameters1, parameters, SqlServerTransaction.GetSqlTransaction(transaction)).ToArray();
                 }
                 else {
                     using (var connection = GetDbConnection())
@@ -555,7 +558,7 @@ namespace MyWeb.DAL
             {
                 if (transaction != null)
                 {
-                    return transaction.Connection.Execute(sql, parameters, transaction);
+                    return transaction.Connection.Execute(sql, parameters, SqlServerTransaction.GetSqlTransaction(transaction));
                 }
                 else
                 {

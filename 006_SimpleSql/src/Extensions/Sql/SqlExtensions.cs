@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace SimpleSql.Extensions
 {
@@ -25,7 +26,7 @@ namespace SimpleSql.Extensions
 
                     if (arrayOrder.Any())
                     {
-                        string resStr = arrayOrder.Aggregate(string.Empty, (current, orderBy) => current + ("[" + orderBy.Trim().Replace("]", "]]") + "] ") + (query.OrderDirection == OrderDirection.Desc ? "desc" : string.Empty) + ",");
+                        string resStr = arrayOrder.Aggregate(string.Empty, (current, orderBy) => current + GetOrderByItem(orderBy, query.OrderDirection == OrderDirection.Desc ? "desc" : string.Empty) + ",");
                         resStr = resStr.Trim(new[] { ',' });
                         orderStr += " ORDER BY " + resStr;
                     }
@@ -36,7 +37,7 @@ namespace SimpleSql.Extensions
                 }
                 else
                 {
-                    orderStr += $" ORDER BY [{query.OrderBy.Replace("]", "]]")}] {(query.OrderDirection == OrderDirection.Desc ? "DESC" : string.Empty)}";
+                    orderStr += " ORDER BY " + GetOrderByItem(query.OrderBy, query.OrderDirection == OrderDirection.Desc ? "DESC" : string.Empty);
                 }
             }
             else
@@ -44,6 +45,15 @@ namespace SimpleSql.Extensions
                 orderStr += $" ORDER BY [id] DESC";
             }
             return orderStr;
+        }
+
+        /// <summary>
+        /// 排序项 [列名] 方向：列名后写了 asc 或 desc 的用所写方向，否则用 direction
+        /// </summary>
+        public static string GetOrderByItem(string orderBy, string direction)
+        {
+            var match = Regex.Match(orderBy, @"^\s*(.*?)(?:\s+(asc|desc))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return "[" + match.Groups[1].Value.Replace("]", "]]") + "] " + (match.Groups[2].Success ? match.Groups[2].Value : direction);
         }
 
     }

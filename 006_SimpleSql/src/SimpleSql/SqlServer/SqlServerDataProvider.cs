@@ -59,7 +59,7 @@ namespace SimpleSql
                                     i++;
                                 }
                                 sb.Append(")");
-                                Regex rx = new Regex("@" + name, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                                Regex rx = new Regex("@" + name + @"\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                 sql = rx.Replace(sql, sb.ToString());
                             }
                             else
@@ -191,7 +191,7 @@ namespace SimpleSql
                 if (m != null)
                 {
                     Type type = m.GetType();
-                    var props = t.GetProperties();
+                    var props = type.GetProperties();
                     var newprops = type.GetProperties();
                     for (int i = 0; i < props.Length; i++)
                     {
@@ -206,7 +206,7 @@ namespace SimpleSql
         }
         public IDbTransaction BeginTransaction()
         {
-            return GetDbConnection().BeginTransaction();
+            return new SqlServerTransaction(GetDbConnection());
         }
         public int Execute(string sql, object param = null, IDbTransaction transaction = null)
         {
@@ -219,16 +219,16 @@ namespace SimpleSql
                 }
                 else
                 {
-                    parameters = GetParameters(param);
+                    parameters = GetParameters(param, ref sql);
                 }
             }
             return SqlExecute(sql, parameters, transaction);
         }
         private int SqlExecute(string sql, SqlParameter[] parameters, IDbTransaction transaction = null)
         {
-            using (IDbConnection conn = GetDbConnection())
+            using (IDbConnection conn = transaction == null ? GetDbConnection() : null)
             {
-                using (SqlCommand cmd = new SqlCommand(sql, conn as SqlConnection))
+                using (SqlCommand cmd = new SqlCommand(sql, (conn ?? transaction.Connection) as SqlConnection))
                 {
                     if (parameters != null && parameters.Any())
                     {
@@ -236,7 +236,7 @@ namespace SimpleSql
                     }
                     if (transaction != null)
                     {
-                        cmd.Transaction = transaction as SqlTransaction;
+                        cmd.Transaction = SqlServerTransaction.GetSqlTransaction(transaction);
                     }
                     var n = cmd.ExecuteNonQuery();
                     cmd.Parameters.Clear();
@@ -255,12 +255,12 @@ namespace SimpleSql
                 }
                 else
                 {
-                    parameters = GetParameters(param);
+                    parameters = GetParameters(param, ref sql);
                 }
             }
             return SqlExecuteScalar<T>(sql, parameters, transaction);
         }
-        private SqlParameter[] GetParameters(object param)
+        private SqlParameter[] GetParameters(object param, ref string sql)
         {
             List<SqlParameter> sqlParameters = new List<SqlParameter>();
             foreach (var item in param.GetType().GetProperties())
@@ -280,6 +280,7 @@ namespace SimpleSql
                                 sqlParameters.Add(new SqlParameter("@" + name + i, _value));
                                 i++;
                             }
+                            sql = new Regex("@" + name + @"\b", RegexOptions.IgnoreCase).Replace(sql, "(" + string.Join(",", Enumerable.Range(0, i).Select(x => "@" + name + x)) + ")");
                         }
                         else
                         {
@@ -292,9 +293,9 @@ namespace SimpleSql
         }
         private T SqlExecuteScalar<T>(string sql, SqlParameter[] parameters = null, IDbTransaction transaction = null)
         {
-            using (IDbConnection conn = GetDbConnection())
+            using (IDbConnection conn = transaction == null ? GetDbConnection() : null)
             {
-                using (SqlCommand cmd = new SqlCommand(sql, conn as SqlConnection))
+                using (SqlCommand cmd = new SqlCommand(sql, (conn ?? transaction.Connection) as SqlConnection))
                 {
                     if (parameters != null && parameters.Any())
                     {
@@ -302,10 +303,10 @@ namespace SimpleSql
                     }
                     if (transaction != null)
                     {
-                        cmd.Transaction = transaction as SqlTransaction;
+                        cmd.Transaction = SqlServerTransaction.GetSqlTransaction(transaction);
                     }
                     var val = cmd.ExecuteScalar();
-                    if (val is DBNull)
+                    if (val == null || val is DBNull)
                     {
                         return default(T);
                     }
@@ -320,13 +321,13 @@ namespace SimpleSql
         }
         public DateTime CurrentTime(IDbTransaction transaction = null)
         {
-            using (IDbConnection conn = GetDbConnection())
+            using (IDbConnection conn = transaction == null ? GetDbConnection() : null)
             {
-                using (SqlCommand cmd = new SqlCommand("select getdate()", conn as SqlConnection))
+                using (SqlCommand cmd = new SqlCommand("select getdate()", (conn ?? transaction.Connection) as SqlConnection))
                 {
                     if (transaction != null)
                     {
-                        cmd.Transaction = transaction as SqlTransaction;
+                        cmd.Transaction = SqlServerTransaction.GetSqlTransaction(transaction);
                     }
                     var time = (DateTime)cmd.ExecuteScalar();
                     return time;
@@ -369,7 +370,7 @@ namespace SimpleSql
                 else
                 {
                     var key = (pInfos == null ? string.Empty : string.Join(".", pInfos.Select(x => x.Name)) + ".") + item.GetColumnName();
-                    if (dic.Any(x => x.Key == key))
+                    if (dic.ContainsKey(key))
                     {
                         if (IsNullableEnum(item.PropertyType))
                         {
@@ -413,7 +414,7 @@ namespace SimpleSql
         private T GetValue<T>(Dictionary<string, object> dic, Type type)
         {
             object val = dic.FirstOrDefault().Value;
-            if (type == typeof(Guid))
+            if (type == typeof(Guid) && val != DBNull.Value)
             {
                 val = Guid.Parse(val.ToString());
             }
@@ -430,7 +431,7 @@ namespace SimpleSql
         private T GetObject<T>(Dictionary<string, object> dic, Type type)
         {
             T t = (T)Activator.CreateInstance(type);
-            foreach (var item in type.GetProperties())
+            foreach (var item in type.GetProperties().Where(x => dic.ContainsKey(x.GetColumnName())))
             {
                 if (IsNullableEnum(item.PropertyType))
                 {
@@ -472,9 +473,9 @@ namespace SimpleSql
         private List<T> SqlQuery<T>(string sql, SqlParameter[] parameters = null, IDbTransaction transaction = null)
         {
             Type type = typeof(T);
-            using (IDbConnection conn = GetDbConnection())
+            using (IDbConnection conn = transaction == null ? GetDbConnection() : null)
             {
-                using (SqlCommand cmd = new SqlCommand(sql, conn as SqlConnection))
+                using (SqlCommand cmd = new SqlCommand(sql, (conn ?? transaction.Connection) as SqlConnection))
                 {
                     if (parameters != null && parameters.Any())
                     {
@@ -482,7 +483,7 @@ namespace SimpleSql
                     }
                     if (transaction != null)
                     {
-                        cmd.Transaction = transaction as SqlTransaction;
+                        cmd.Transaction = SqlServerTransaction.GetSqlTransaction(transaction);
                     }
                     var reader = cmd.ExecuteReader();
                     List<T> list = new List<T>();
@@ -513,6 +514,7 @@ namespace SimpleSql
                             list.Add(GetObject<T>(dictionary, type));
                         }
                     }
+                    reader.Close();
                     cmd.Parameters.Clear();
                     return list;
                 }
