@@ -89,6 +89,10 @@ namespace MyWeb.BLL
         {
             get
             {
+                if (UserState.Info == null)
+                {
+                    return null;
+                }
                 return Services.GetService<IUserService>().QueryUsers(new int[] { UserState.Info.Id.Value }).FirstOrDefault();
             }
         }

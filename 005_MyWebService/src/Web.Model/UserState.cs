@@ -100,6 +100,10 @@ namespace MyWeb.Service
         {
             get
             {
+                if (Info == null)
+                {
+                    return null;
+                }
                 var users = Services.GetService<IUserService>().QueryUsers(new int[] { Info.Id.Value });
                 return users.FirstOrDefault();
             }

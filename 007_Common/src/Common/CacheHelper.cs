@@ -13,7 +13,7 @@ namespace Common
         /// <returns></returns>
         public static T Get<T>(string key)
         {
-            return (T)HttpRuntime.Cache.Get(key);
+            return (T)(HttpRuntime.Cache.Get(key) ?? default(T));
         }
 
         /// <summary>

@@ -54,7 +54,7 @@ namespace Common
             finally
             {
                 iSource.Dispose();
-                iSource.Dispose();
+                ep.Dispose();
             }
         }
     }

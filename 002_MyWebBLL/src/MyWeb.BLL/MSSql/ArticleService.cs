@@ -146,7 +146,7 @@ namespace MyWeb.BLL.MSSql
                 {
                     html.Append("<li>");
                     html.AppendFormat("<span>{0}</span> 回复 <span>{1}</span>：{2}<div class=\"comment-list-dateinfo\" id=\"comment-list-dateinfo-{3}\"><a href=\"javascript:reply({3});\">回复</a> <time>{4}</time></div>",
-                        item.Nickname, parentComment.Nickname, item.CContent, item.Id, item.CreateTime.Value.ToString("yyyy-MM-dd HH:mm:ss"));
+                        HttpUtility.HtmlEncode(item.Nickname), HttpUtility.HtmlEncode(parentComment.Nickname), HttpUtility.HtmlEncode(item.CContent), item.Id, item.CreateTime.Value.ToString("yyyy-MM-dd HH:mm:ss"));
                     ChildComment(comments, item, html);
                     html.Append("</li>");
                 }

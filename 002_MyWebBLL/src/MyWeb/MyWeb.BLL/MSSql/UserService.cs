@@ -160,7 +160,7 @@ namespace MyWeb.BLL.MSSql
                 //记住我
                 if (request.AutoLogin)
                 {
-                    HttpContext.Current.Response.Cookies["M"].Value = SecretHelper.MD5Encrypt(request.LoginId + "~#$#~" + request.Password) + "|" + request.LoginId;
+                    HttpContext.Current.Response.Cookies["M"].Value = SecretHelper.MD5Encrypt(user.LoginId + "~#$#~" + request.Password) + "|" + request.LoginId;
                     HttpContext.Current.Response.Cookies["M"].Expires = System.DateTime.Now.AddDays(365);
                 }
                 else if (HttpContext.Current.Response.Cookies["M"] != null)
@@ -218,7 +218,7 @@ namespace MyWeb.BLL.MSSql
                 //记住我
                 if (request.AutoLogin)
                 {
-                    HttpContext.Current.Response.Cookies["M"].Value = SecretHelper.MD5Encrypt(request.LoginId + "~#$#~" + request.Password) + "|" + request.LoginId;
+                    HttpContext.Current.Response.Cookies["M"].Value = SecretHelper.MD5Encrypt(user.LoginId + "~#$#~" + request.Password) + "|" + request.LoginId;
                     HttpContext.Current.Response.Cookies["M"].Expires = System.DateTime.Now.AddDays(365);
                 }
                 else if (HttpContext.Current.Response.Cookies["M"] != null)
