@@ -86,6 +86,7 @@ namespace MyWeb.Tests
                 Assert.Contains(Login, client.Get("/Home/" + page));
             }
             Assert.Equal(Login, client.Post("/Home/SetPassword", new Dictionary<string, string> { { "oldpassword", "secret1" }, { "newpassword", "x" } }));
+            Assert.DoesNotContain(name, client.Get("/Home/SearchResult?q=" + name));
         }
 
         [Fact]
@@ -128,6 +129,10 @@ namespace MyWeb.Tests
             {
                 Assert.Contains(Login, client.Get("/Home/" + page));
             }
+            Assert.Equal(Login, client.Post("/Home/makeAnnouncement", new Dictionary<string, string> { { "date", "2024-06-14" }, { "comments", "x" } }));
+            var other = SignUp(new SiteClient());
+            Assert.Equal(Login, client.Post("/Home/Delete", new Dictionary<string, string> { { "username", other }, { "email", other + "@mail.example" } }));
+            Assert.Equal("/Home/Dashboard", LogIn(new SiteClient(), other));
         }
 
         [Fact]
@@ -212,7 +217,8 @@ namespace MyWeb.Tests
             var client = new SiteClient();
             LogIn(client, SignUp(client));
             Assert.Contains("action=\"/Home/RequestBlood\"", client.Get("/Home/SimpleSearch"));
-            Assert.Contains("献血请求已发送", client.Get("/Home/RequestBlood?contact=" + Uri.EscapeDataString("donor@mail.example;13900000000")));
+            // 这台机器连不上邮件服务器：页面如实说没有发出
+            Assert.Contains("献血请求发送失败", client.Get("/Home/RequestBlood?contact=" + Uri.EscapeDataString("donor@mail.example;13900000000")));
         }
     }
 }

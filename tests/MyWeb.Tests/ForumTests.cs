@@ -152,6 +152,27 @@ namespace MyWeb.Tests
         }
 
         [Fact]
+        public void PostAndReplySaveOnlyTheirFormFieldsWithoutScriptAndTitleKeptAsText()
+        {
+            var client = new SiteClient();
+            var userId = UserId(client.RegisterNewUser());
+            var otherId = UserId(new SiteClient().RegisterNewUser());
+            var forumId = NewForum(prefix);
+            var title = prefix + "\"引号$0";
+            var form = new Dictionary<string, string> { { "ForumId", forumId.ToString() }, { "Title", title }, { "PContent", "<p>正文<img src=\"/Files/a.png\" title=\"a.png\" /><script>alert(1)</script></p>" }, { "VerificationCode", client.ReadVerificationCode() }, { "UserId", otherId.ToString() }, { "IsTop", "true" } };
+            Assert.True((bool)client.PostJson("/Forums/Edit", form)["success"]);
+            var postId = PostId(title);
+            Assert.Equal(userId, (int)SiteDb.Scalar("SELECT UserId FROM Posts WHERE Id=" + postId));
+            Assert.NotEqual(true, SiteDb.Scalar("SELECT IsTop FROM Posts WHERE Id=" + postId));
+            var content = (string)SiteDb.Scalar("SELECT PContent FROM Posts WHERE Id=" + postId);
+            Assert.Contains("title=\"" + prefix + "&quot;引号$0\"", content);
+            Assert.DoesNotContain("<script>", content);
+
+            Assert.True((bool)Reply(client, postId, prefix + "回复<script>alert(1)</script>")["success"]);
+            Assert.Equal(prefix + "回复", SiteDb.Scalar("SELECT CContent FROM PostComments WHERE PostId=" + postId));
+        }
+
+        [Fact]
         public void PostLimitsForNormalUsersByLevelAndRefusals()
         {
             var client = new SiteClient();

@@ -59,6 +59,15 @@ namespace MyWeb.Tests
             return SiteClient.Json(path, client.PostMultipart(path, form, fileField, new ByteArrayContent(SiteClient.Png(width, height))));
         }
 
+        /// <summary>
+        /// 提交页面上的删除表单（带表单中的防伪令牌），返回跳转地址
+        /// </summary>
+        private static string SubmitDelete(SiteClient client, string html, string action)
+        {
+            var token = SiteClient.Find(html, "action=\"" + action + "\"[^>]*><input name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"");
+            return client.RedirectOf(action, new Dictionary<string, string> { { "__RequestVerificationToken", token } });
+        }
+
         private static int Unread(string html)
         {
             return int.Parse(SiteClient.Find(html, "class=\"unread\">(\\d+)<"));
@@ -253,17 +262,19 @@ namespace MyWeb.Tests
             client.RegisterNewUser();
             var categoryId = NewCategory("分类" + key);
             Assert.Contains("分类" + key, client.Get("/Web/Users/EditArticle"));
-            var form = new Dictionary<string, string> { { "Title", "我的文章" + key }, { "CategoryId", categoryId.ToString() }, { "Description", "描述" }, { "Tags", "标签" }, { "AContent", "<h2>正文</h2>" }, { "verificationCode", client.ReadVerificationCode() } };
+            var form = new Dictionary<string, string> { { "Title", "我的文章" + key }, { "CategoryId", categoryId.ToString() }, { "Description", "描述" }, { "Tags", "标签" }, { "AContent", "<h2>正文</h2>" }, { "verificationCode", client.ReadVerificationCode() }, { "IsTop", "true" }, { "Sort", "99" } };
             var result = PostWithImage(client, "/Web/Users/EditArticle", form, "CoverImg", 300, 200);
             Assert.True((bool)result["success"], result.ToString());
             var id = (int)SiteDb.Scalar("SELECT Id FROM Articles WHERE Title=@title", new SqlParameter("@title", "我的文章" + key));
+            Assert.NotEqual(true, ArticleField(id, "IsTop"));
+            Assert.Equal(50, ArticleField(id, "Sort"));
             var cover = (string)ArticleField(id, "CoverImg");
             Assert.StartsWith("/Files/", cover);
             client.Get(cover);
             Assert.Contains("我的文章" + key, client.Get("/Articles/Content/" + id));
 
-            // 未上传封面：取内容中第一张足够大的图片，裁成240x160
-            form = new Dictionary<string, string> { { "Title", "封面" + key }, { "CategoryId", categoryId.ToString() }, { "AContent", "<p><img src=\"" + SiteClient.BaseUrl + cover + "\" /></p>" }, { "verificationCode", client.ReadVerificationCode() } };
+            // 未上传封面：取内容中第一张足够大的本站图片，裁成240x160；不存在的、别处的图片跳过
+            form = new Dictionary<string, string> { { "Title", "封面" + key }, { "CategoryId", categoryId.ToString() }, { "AContent", "<p><img src=\"/Files/none.png\" /><img src=\"http://127.0.0.1:1/a.png\" /><img src=\"" + SiteClient.BaseUrl + cover + "\" /></p>" }, { "verificationCode", client.ReadVerificationCode() } };
             Assert.True((bool)client.PostJson("/Web/Users/EditArticle", form)["success"]);
             var generated = (string)SiteDb.Scalar("SELECT CoverImg FROM Articles WHERE Title=@title", new SqlParameter("@title", "封面" + key));
             Assert.StartsWith("/Files/images/", generated);
@@ -280,7 +291,11 @@ namespace MyWeb.Tests
             Assert.Contains("改过" + key, html);
             Assert.Contains("/Web/Users/DeleteArticle/" + id, html);
 
-            Assert.Equal("/Web/Users/Articles", client.RedirectOf("/Web/Users/DeleteArticle/" + id));
+            // 删除只经页面上带令牌的表单：链接和没有令牌的提交都不删除
+            client.Send(HttpMethod.Get, "/Web/Users/DeleteArticle/" + id);
+            client.Post("/Web/Users/DeleteArticle/" + id, new Dictionary<string, string>());
+            Assert.Equal(false, ArticleField(id, "IsDelete"));
+            Assert.Equal("/Web/Users/Articles", SubmitDelete(client, html, "/Web/Users/DeleteArticle/" + id));
             Assert.Equal(true, ArticleField(id, "IsDelete"));
             Assert.DoesNotContain("改过" + key, client.Get("/Web/Users/Articles"));
         }
@@ -320,7 +335,7 @@ namespace MyWeb.Tests
             Assert.Contains("通知内容" + key, html);
             Assert.Equal(unread, Unread(html));
 
-            client.Get("/Web/Users/DeleteMessage/" + id);
+            SubmitDelete(client, html, "/Web/Users/DeleteMessage/" + id);
             Assert.DoesNotContain("通知" + key, client.Get("/Web/Users/Messages"));
         }
 
@@ -365,7 +380,7 @@ namespace MyWeb.Tests
 
             var html = client.Get("/Web/Users/Favorites");
             Assert.Contains("收藏" + key, html);
-            client.Get("/Web/Users/DeleteFavorite/" + SiteClient.Find(html, "/Web/Users/DeleteFavorite/(\\d+)"));
+            SubmitDelete(client, html, "/Web/Users/DeleteFavorite/" + SiteClient.Find(html, "/Web/Users/DeleteFavorite/(\\d+)"));
             Assert.DoesNotContain("收藏" + key, client.Get("/Web/Users/Favorites"));
 
             client.PostJson("/Utility/Favorites", form);

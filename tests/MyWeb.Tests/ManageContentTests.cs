@@ -77,6 +77,11 @@ namespace MyWeb.Tests
             var title = NewName();
             Assert.True((bool)admin.PostJson("/Manage/Messages/Edit", Form("Title", title, "MContent", "公告内容", "Type", "Public"))["success"]);
             Assert.Contains(title, admin.Get("/Manage/Messages"));
+
+            var visitor = new SiteClient();
+            Assert.StartsWith("/Manage/Login", visitor.RedirectOf("/Manage/Messages"));
+            visitor.Post("/Manage/Messages/Edit", Form("Title", title + "x", "MContent", "x", "Type", "Public"));
+            Assert.DoesNotContain(title + "x", admin.Get("/Manage/Messages"));
         }
 
         [Fact]

@@ -109,7 +109,7 @@ namespace MyWeb.Tests
 
             var second = NewArticle(admin, categoryId, title + "b");
             Assert.Null(Db("SELECT CoverImg FROM Articles WHERE Id=@id", second) as string);
-            var edited = admin.PostJson("/Manage/Articles/Edit", new Dictionary<string, string> { { "Id", second.ToString() }, { "AContent", "<p><img src=\"" + cover + "\" /></p>" } });
+            var edited = admin.PostJson("/Manage/Articles/Edit", new Dictionary<string, string> { { "Id", second.ToString() }, { "AContent", "<p><img src=\"/Files/none.png\" /><img src=\"files/a.png\" /><img src=\"" + cover + "\" /></p>" } });
             Assert.True((bool)edited["success"], edited.ToString());
             Assert.StartsWith("/Files/images/", (string)Db("SELECT CoverImg FROM Articles WHERE Id=@id", second));
             Assert.Equal(title + "b", (string)Db("SELECT Title FROM Articles WHERE Id=@id", second));

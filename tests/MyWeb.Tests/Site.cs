@@ -260,7 +260,7 @@ namespace MyWeb.Tests
                 if (client.RedirectOf("/") == "/Utility/Install")
                 {
                     // each step that rewrites web.config restarts the site: a request that meets the old one unloading is sent again
-                    Answers.Add(UntilAnswered(() => client.Send(HttpMethod.Post, "/Utility/Install", new Dictionary<string, string> { { "dbAddress", "127.0.0.1,1433" }, { "dbName", SiteDb.Name }, { "userId", "sa" }, { "password", "MyWeb" } })));
+                    Answers.Add(UntilAnswered(() => client.Send(HttpMethod.Post, "/Utility/Install", new Dictionary<string, string> { { "dbAddress", "127.0.0.1,1433" }, { "dbName", SiteDb.Name }, { "userId", "sa" }, { "password", "My&Web;1" } })));
                     System.Threading.Thread.Sleep(4000);
                     Answers.Add(UntilAnswered(() => client.Send(HttpMethod.Get, "/Utility/Install/Step1")));
                     // the restarted site has Installed=true: the wizard then goes on to Step2

@@ -25,6 +25,7 @@ namespace MyWeb.Tests
         {
             var client = new SiteClient();
             var json = client.Get("/Default.aspx");
+            Assert.Equal(4, JArray.Parse(json.Substring(0, json.IndexOf("<!DOCTYPE"))).Count);
             Assert.Contains("\"Title\":\"标题6\"", json);
             Assert.Contains("\"Title\":\"标题3\"", json);
             Assert.DoesNotContain("标题2", json);

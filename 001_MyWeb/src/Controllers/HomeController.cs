@@ -43,6 +43,10 @@ namespace MyWeb.Controllers
         }
         public string makeAnnouncement()
         {
+            if (Session["user"] == null || !((Session["type"]).ToString()).Contains("admin"))
+            {
+                return "Please Login first";
+            }
             Event e = new Event();
             e.date = Request["date"];
             e.username = Session["user"].ToString();
@@ -90,16 +94,21 @@ namespace MyWeb.Controllers
         }
         public string Delete()
         {
+            if (Session["user"] == null || !((Session["type"]).ToString()).Contains("admin"))
+            {
+                return "Please Login first";
+            }
             User u = new User();
             u.username = Request["username"];
             u.Email = Request["email"];
-            DBEntities db = new DBEntities();
-            User user = db.Users.Where(x => x.username.Equals(u.username) && x.Email.Equals(u.Email)).FirstOrDefault();
-            if (user == null) return "No such user found";
-            db.Users.Remove(user);
-            db.SaveChanges();
-            if (user.FullName != null) return "User has been deleted";
-            return "No such user found";
+            using (DBEntities db = new DBEntities())
+            {
+                User user = db.Users.Where(x => x.username.Equals(u.username) && x.Email.Equals(u.Email)).FirstOrDefault();
+                if (user == null) return "No such user found";
+                db.Users.Remove(user);
+                db.SaveChanges();
+                return "User has been deleted";
+            }
         }
         public ActionResult AddUser()
         {
@@ -153,6 +162,10 @@ namespace MyWeb.Controllers
         }
         public string  saveFeedback()
         {
+            if (Session["user"] == null)
+            {
+                return "Please Login first";
+            }
             Comment c = new Comment();
             c.performance = Request["performance"];
             c.comment1 = Request["comments"];
@@ -176,12 +189,20 @@ namespace MyWeb.Controllers
         }
         public JsonResult SimpleSearchResult()
         {
+            if (Session["user"] == null)
+            {
+                return Json("Please Login first", JsonRequestBehavior.AllowGet);
+            }
             String query = Request["q"];
             var users = bloodrepository.SearchByBlood(query).Select(x => new { value = x.FullName , detail1 = x.Blood , detail2 = x.Cell ,detail3 = x.Email });
             return Json(users, JsonRequestBehavior.AllowGet);
         }
         public JsonResult SearchResult()
         {
+            if (Session["user"] == null)
+            {
+                return Json("Please Login first", JsonRequestBehavior.AllowGet);
+            }
             String query = Request["q"];
             var users = bloodrepository.Search(query).Select(x => new { value = x.FullName, detail1 = x.Blood, detail2 = x.Cell, detail3 = x.Email });
             return Json(users, JsonRequestBehavior.AllowGet);
@@ -193,26 +214,28 @@ namespace MyWeb.Controllers
                 ViewBag.result = "Please Login first";
                 return View("Index");
             }
-            string contact = (Request["contact"].Split(';'))[0];
-            string number = (Request["contact"].Split(';'))[1];
+            string contact = ((Request["contact"] + ";").Split(';'))[0];
+            string number = ((Request["contact"] + ";").Split(';'))[1];
             try
             {
-                MailMessage mail = new MailMessage();
-                SmtpClient SmtpServer = new SmtpClient("smtp.gmail.com");
+                using (MailMessage mail = new MailMessage())
+                using (SmtpClient SmtpServer = new SmtpClient("smtp.gmail.com"))
+                {
+                    mail.From = new MailAddress("sender@mail.example");
+                    mail.To.Add(contact);
+                    mail.Subject = "Blood Request";
+                    mail.Body = Session["user"].ToString() +" has sent you a blood request please contact him at " + number;
 
-                mail.From = new MailAddress("sender@mail.example");
-                mail.To.Add(contact);
-                mail.Subject = "Blood Request";
-                mail.Body = Session["user"].ToString() +" has sent you a blood request please contact him at " + number;
+                    SmtpServer.Port = 25;
+                    SmtpServer.Credentials = new System.Net.NetworkCredential("sender@mail.example", "<SMTP_PASSWORD>");
+                    SmtpServer.EnableSsl = true;
 
-                SmtpServer.Port = 25;
-                SmtpServer.Credentials = new System.Net.NetworkCredential("sender@mail.example", "<SMTP_PASSWORD>");
-                SmtpServer.EnableSsl = true;
-
-                SmtpServer.Send(mail);
+                    SmtpServer.Send(mail);
+                }
             }
             catch(Exception)
             {
+                ViewBag.result = "献血请求发送失败";
             }
             return View();
         }
@@ -252,17 +275,24 @@ namespace MyWeb.Controllers
         }
         public string UpdateProfile()
         {
+            if (Session["user"] == null)
+            {
+                return "Please Login first";
+            }
             String username = Session["user"].ToString();
-            DBEntities db = new DBEntities();
-            User user = db.Users.Where(x => x.username.Equals(username)).FirstOrDefault();
-           user.username = Request["username"];            
-           user.FullName = Request["fullname"];
-            user.Email = Request["email"];
-            user.Blood = Request["bloodgroup"];
-            user.Cell = Request["Cell"];
-            db.SaveChanges();
-            Session.Add("user", user.username);
-            return "Your Profile has been updated";
+            using (DBEntities db = new DBEntities())
+            {
+                User user = db.Users.Where(x => x.username.Equals(username)).FirstOrDefault();
+                if (user == null) return "Invalid information";
+               user.username = Request["username"];            
+               user.FullName = Request["fullname"];
+                user.Email = Request["email"];
+                user.Blood = Request["bloodgroup"];
+                user.Cell = Request["Cell"];
+                db.SaveChanges();
+                Session.Add("user", user.username);
+                return "Your Profile has been updated";
+            }
         }
     }
 }

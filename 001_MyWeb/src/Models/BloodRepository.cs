@@ -31,6 +31,7 @@ namespace MyWeb.Models
         public bool DeleteUser(User u)
         {
             User c = cx.Users.Where(x => x.username.Equals(u.username) && x.Email.Equals(u.Email)).FirstOrDefault();
+            if (c == null) return false;
             cx.Users.Remove(c);
             cx.SaveChanges();
             return true;

@@ -55,10 +55,10 @@ namespace MyWeb
             {
                 int size = Convert.ToInt32(ds.Tables[0].Rows[i]["ID"].ToString());
                 MyWeb.Model.Contents model = bll.GetModel(size);
-                sb.Append(js.Serialize(model));
+                sb.Append(i == 0 ? "" : ",").Append(js.Serialize(model));
             }
             JsonText = Dtb2Json(ds.Tables[0]);
-            return sb.ToString();
+            return "[" + sb.ToString() + "]";
             }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace MyWeb
                             json += "{";
                             for (int j = 0; j < ds.Tables[d].Columns.Count; j++)
                             {
-                                json += ds.Tables[d].Columns[j].ColumnName + ":'" + ds.Tables[d].Rows[i][j].ToString() + "'";
+                                json += ds.Tables[d].Columns[j].ColumnName + ":'" + HttpUtility.JavaScriptStringEncode(ds.Tables[d].Rows[i][j].ToString()) + "'";
                                 if (j < ds.Tables[d].Columns.Count - 1)
                                 {
                                     json += ",";

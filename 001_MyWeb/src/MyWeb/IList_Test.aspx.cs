@@ -18,7 +18,7 @@ namespace MyWeb
     public partial class IList_Test : System.Web.UI.Page
     {
         public readonly int pagesize = 4;
-        public static IList<MyWeb.Model.Contents> list;
+        public IList<MyWeb.Model.Contents> list;
 
         private MyWeb.BLL.Contents bll = new MyWeb.BLL.Contents();
 

@@ -4,7 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web;
 using System.Web.Mvc;
+using Ganss.Xss;
 using HtmlAgilityPack;
 using MyWeb.Extensions;
 using MyWeb.Service;
@@ -262,22 +264,28 @@ namespace MyWeb.Areas.Web.Controllers
                 };
             }
 
+            if (post == null)
+            {
+                return this.Fail("帖子不存在！");
+            }
 
-            TryUpdateModel(post);
+            TryUpdateModel(post, new[] { "ForumId", "Title", "Description", "Tags", "PContent" });
+            post.PContent = new HtmlSanitizer().Sanitize(post.PContent);
 
             var forum = _baseService.Query<Forum>(new ForumQuery() { Id = post.ForumId, IsEnable = true }).FirstOrDefault();
             if (forum == null)
             {
                 return this.Fail("板块不存在");
             }
-            //内容替换title
+            //内容替换title（标题编码后作为属性值）
+            string title = HttpUtility.HtmlAttributeEncode(post.Title).Replace("$", "$$");
             Regex imgReg;
             imgReg = new Regex("title=\"\\w+.(png|jpg|gif)\"");
-            string replacementTitle = string.Format("title=\"{0}\"", post.Title);
+            string replacementTitle = string.Format("title=\"{0}\"", title);
             post.PContent = imgReg.Replace(post.PContent, replacementTitle);
 
             imgReg = new Regex("alt=\"\\w+.(png|jpg|gif)\"");
-            string replacementAlt = string.Format("alt=\"{0}\"", post.Title);
+            string replacementAlt = string.Format("alt=\"{0}\"", title);
             post.PContent = imgReg.Replace(post.PContent, replacementAlt);
 
 
@@ -379,7 +387,7 @@ namespace MyWeb.Areas.Web.Controllers
                     Type = EnumBehaviorType.Zan
                 }).FirstOrDefault() != null;
                 //检查是否板块管理员
-                if (_forumService.GetForumManagers(forum.Id).Any(x=>x.Id== UserState.Info.Id))
+                if (forum != null && _forumService.GetForumManagers(forum.Id).Any(x=>x.Id== UserState.Info.Id))
                 {
                     ViewBag.IsManager = true;
                 }
@@ -409,6 +417,7 @@ namespace MyWeb.Areas.Web.Controllers
             this.CheckArgumentMissingForAjax(request.PostId, "帖子Id");
             this.CheckArgumentMissingForAjax(request.CContent, "内容");
             this.CheckArgumentMissingForAjax(request.VerificationCode, "验证码");
+            request.CContent = new HtmlSanitizer().Sanitize(request.CContent);
 
             //检查验证码
             bool isMatchVCode = false;

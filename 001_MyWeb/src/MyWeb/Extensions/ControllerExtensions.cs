@@ -118,6 +118,27 @@ namespace MyWeb.Extensions
             return path;
         }
 
+        /// <summary>
+        /// 读取本站图片（站点路径，或以本站地址开头的地址），不是本站文件或无法读取时返回null
+        /// </summary>
+        public static Image LoadSiteImage(this Controller controller, string url, string siteAddress = null)
+        {
+            if (!string.IsNullOrEmpty(siteAddress) && url.StartsWith(siteAddress.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))
+            {
+                url = url.Substring(siteAddress.TrimEnd('/').Length);
+            }
+            try
+            {
+                var root = controller.Server.MapPath("~/").TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                var path = url.StartsWith("/") ? Path.GetFullPath(controller.Server.MapPath("~" + url)) : null;
+                return path != null && path.StartsWith(root) ? Image.FromFile(path) : null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
         private static string NewImagePath(Controller controller, HttpPostedFileBase file)
         {
             var dir = "/Files/" + DateTime.Now.ToString("yyyyMMdd") + "/";

@@ -72,8 +72,13 @@ namespace MyWeb.Areas.Manage.Controllers
             if (item.Id.HasValue)
             {
                 item = _baseService.QueryById<Article>(item.Id);
+                if (item == null)
+                {
+                    return this.Fail("文章不存在");
+                }
             }
             TryUpdateModel(item);
+            item.AContent = item.AContent ?? string.Empty;
             if (string.IsNullOrEmpty(item.CoverImg))
             {
                 var file = Request.Files["CoverImgFile"];
@@ -98,8 +103,9 @@ namespace MyWeb.Areas.Manage.Controllers
                         var imgUrl = match.Groups["imgUrl"].Value;
                         if (!imgUrl.ToLower().StartsWith("http://") && !imgUrl.ToLower().StartsWith("https://"))
                         {
-                            using (var img = Image.FromFile(Server.MapPath("~" + imgUrl)))
+                            using (var img = this.LoadSiteImage(imgUrl))
                             {
+                                if (img == null) { continue; }
                                 var flag = false;
                                 if (img.Width >= 240)
                                 {
@@ -163,12 +169,13 @@ namespace MyWeb.Areas.Manage.Controllers
                 }
             }
             item.UserId = UserState.Info.Id;
-            // title 属性处理
+            // title 属性处理（标题编码后作为属性值）
+            var title = HttpUtility.HtmlAttributeEncode(item.Title ?? string.Empty).Replace("$", "$$");
             var titleReg = new Regex("title=\"\\w+.(png|jpg|gif)\"");
-            item.AContent = titleReg.Replace(item.AContent, "title=\"" + item.Title + "\"");
+            item.AContent = titleReg.Replace(item.AContent, "title=\"" + title + "\"");
             // alt 属性处理
             var altReg = new Regex("alt=\"\\w+.(png|jpg|gif)\"");
-            item.AContent = altReg.Replace(item.AContent, "alt=\"" + item.Title + "\"");
+            item.AContent = altReg.Replace(item.AContent, "alt=\"" + title + "\"");
             if (item.Id.HasValue)
             {
                 _baseService.Update(item, new { item.Id });

@@ -1,3 +1,4 @@
+using MyWeb.Attributes;
 using MyWeb.Exceptions;
 using MyWeb.Extensions;
 using MyWeb.Models.Database;
@@ -8,6 +9,7 @@ using System.Web.Mvc;
 
 namespace MyWeb.Areas.Manage.Controllers
 {
+    [ManageLogin]
     public class MessagesController : Controller
     {
         private readonly IMessageService _messageService;
@@ -44,7 +46,7 @@ namespace MyWeb.Areas.Manage.Controllers
             int[] userIdArray = null;
             if (item.Type == EnumMessageType.Private)
             {
-                userIdArray = userIds.Split(',').Select(x => Convert.ToInt32(x)).ToArray();
+                userIdArray = (userIds ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => Convert.ToInt32(x)).ToArray();
             }
             _messageService.Create(item, userIdArray);
             return this.Success();

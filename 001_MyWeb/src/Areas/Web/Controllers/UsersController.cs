@@ -1,3 +1,4 @@
+using Ganss.Xss;
 using HtmlAgilityPack;
 using MyWeb.Areas.Web.Models;
 using MyWeb.Attributes;
@@ -164,7 +165,7 @@ namespace MyWeb.Areas.Web.Controllers
 
         [HttpPost]
         [ValidateInput(false)]
-        public ActionResult EditArticle(Article item, string verificationCode)
+        public ActionResult EditArticle([Bind(Include = "Id,Title,CategoryId,Description,Tags,AContent")] Article item, string verificationCode)
         {
             this.CheckArgumentMissingForAjax(verificationCode, "验证码");
             //检查验证码是是否正确
@@ -197,7 +198,8 @@ namespace MyWeb.Areas.Web.Controllers
                     return this.Fail("您无法编辑此文章");
                 }
             }
-            TryUpdateModel(item);
+            TryUpdateModel(item, new[] { "Title", "CategoryId", "Description", "Tags", "AContent" });
+            item.AContent = new HtmlSanitizer().Sanitize(item.AContent ?? string.Empty);
             item.Status = EnumArticleStatus.NotRead;
 
             if (string.IsNullOrEmpty(Request["OldCoverImg"]))
@@ -235,82 +237,76 @@ namespace MyWeb.Areas.Web.Controllers
                         if (!flag)
                         {
                             string imgUrl = m.Groups["imgUrl"].Value;
-                            using (WebClient wc = new WebClient())
+                            using (var image = this.LoadSiteImage(imgUrl, _webConfigCacheService.Query().SiteAddress))
                             {
-                                if (!imgUrl.ToLower().StartsWith("http://") && !imgUrl.ToLower().StartsWith("https://"))
+                                if (image == null)
                                 {
-                                    imgUrl = _webConfigCacheService.Query().SiteAddress + imgUrl;
+                                    continue;//不是本站图片或无法读取，跳过
                                 }
-                                using (Stream sm = new MemoryStream(wc.DownloadData(imgUrl)))
+                                bool bl = false;
+                                if (image.Width >= 240)//图片宽度大于240，缩放至240
                                 {
-                                    using (var image = System.Drawing.Image.FromStream(sm))
+                                    width = 240;
+                                    height = 240 * image.Height / image.Width;
+                                    if (height >= 160)
                                     {
-                                        bool bl = false;
-                                        if (image.Width >= 240)//图片宽度大于240，缩放至240
+                                        bl = true;
+                                    }
+                                }
+                                if (!bl)
+                                {
+                                    if (image.Height >= 160)
+                                    {
+                                        height = 160;
+                                        width = 160 * image.Width / image.Height;
+                                        if (width >= 240)
                                         {
-                                            width = 240;
-                                            height = 240 * image.Height / image.Width;
-                                            if (height >= 160)
-                                            {
-                                                bl = true;
-                                            }
-                                        }
-                                        if (!bl)
-                                        {
-                                            if (image.Height >= 160)
-                                            {
-                                                height = 160;
-                                                width = 160 * image.Width / image.Height;
-                                                if (width >= 240)
-                                                {
-                                                    bl = true;
-                                                }
-                                            }
-                                        }
-                                        if (bl)
-                                        {
-                                            flag = true;
-                                            using (var oldImage = new System.Drawing.Bitmap(width, height))
-                                            {
-                                                using (var g = System.Drawing.Graphics.FromImage(oldImage))
-                                                {
-                                                    //压缩图片
-                                                    g.DrawImage(image, new System.Drawing.Rectangle(0, 0, width, height), new System.Drawing.Rectangle(0, 0, image.Width, image.Height), System.Drawing.GraphicsUnit.Pixel);
-                                                    using (var newImage = new System.Drawing.Bitmap(240, 160))
-                                                    {
-                                                        using (var ng = System.Drawing.Graphics.FromImage(newImage))
-                                                        {
-                                                            //用定义大小的Graphics画image，超出的截取，未超出的用白色填充
-                                                            if (width == 240)
-                                                            {
-                                                                ng.DrawImage(oldImage, new System.Drawing.Rectangle(0, 0, 240, 160), new System.Drawing.Rectangle(0, (height - 160) / 2, 240, 160), System.Drawing.GraphicsUnit.Pixel);
-                                                            }
-                                                            else
-                                                            {
-                                                                ng.DrawImage(oldImage, new System.Drawing.Rectangle(0, 0, 240, 160), new System.Drawing.Rectangle((width - 240) / 2, 0, 240, 160), System.Drawing.GraphicsUnit.Pixel);
-                                                            }
-                                                            string fileName = Guid.NewGuid().ToString().Replace("-", string.Empty);  //用Guid生成一个随机文件名
-                                                            string extension = ".jpg";
-                                                            string time = DateTime.Now.ToString("yyyyMMdd");
-                                                            string serverPath = Server.MapPath("~/Files/images/" + time + "/");
-                                                            //检查文件夹是否存在，不存在则创建
-                                                            if (!Directory.Exists(serverPath))
-                                                            {
-                                                                Directory.CreateDirectory(serverPath);
-                                                            }
-                                                            newImage.Save(serverPath + fileName + extension, System.Drawing.Imaging.ImageFormat.Jpeg);
-
-                                                            item.CoverImg = "/Files/images/" + time + "/" + fileName + extension;
-                                                        }
-                                                    }
-                                                }
-                                            }
-                                        }
-                                        else
-                                        {
-                                            continue;//大小不符合，跳过此文件
+                                            bl = true;
                                         }
                                     }
+                                }
+                                if (bl)
+                                {
+                                    flag = true;
+                                    using (var oldImage = new System.Drawing.Bitmap(width, height))
+                                    {
+                                        using (var g = System.Drawing.Graphics.FromImage(oldImage))
+                                        {
+                                            //压缩图片
+                                            g.DrawImage(image, new System.Drawing.Rectangle(0, 0, width, height), new System.Drawing.Rectangle(0, 0, image.Width, image.Height), System.Drawing.GraphicsUnit.Pixel);
+                                            using (var newImage = new System.Drawing.Bitmap(240, 160))
+                                            {
+                                                using (var ng = System.Drawing.Graphics.FromImage(newImage))
+                                                {
+                                                    //用定义大小的Graphics画image，超出的截取，未超出的用白色填充
+                                                    if (width == 240)
+                                                    {
+                                                        ng.DrawImage(oldImage, new System.Drawing.Rectangle(0, 0, 240, 160), new System.Drawing.Rectangle(0, (height - 160) / 2, 240, 160), System.Drawing.GraphicsUnit.Pixel);
+                                                    }
+                                                    else
+                                                    {
+                                                        ng.DrawImage(oldImage, new System.Drawing.Rectangle(0, 0, 240, 160), new System.Drawing.Rectangle((width - 240) / 2, 0, 240, 160), System.Drawing.GraphicsUnit.Pixel);
+                                                    }
+                                                    string fileName = Guid.NewGuid().ToString().Replace("-", string.Empty);  //用Guid生成一个随机文件名
+                                                    string extension = ".jpg";
+                                                    string time = DateTime.Now.ToString("yyyyMMdd");
+                                                    string serverPath = Server.MapPath("~/Files/images/" + time + "/");
+                                                    //检查文件夹是否存在，不存在则创建
+                                                    if (!Directory.Exists(serverPath))
+                                                    {
+                                                        Directory.CreateDirectory(serverPath);
+                                                    }
+                                                    newImage.Save(serverPath + fileName + extension, System.Drawing.Imaging.ImageFormat.Jpeg);
+
+                                                    item.CoverImg = "/Files/images/" + time + "/" + fileName + extension;
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    continue;//大小不符合，跳过此文件
                                 }
                             }
                         }
@@ -324,12 +320,13 @@ namespace MyWeb.Areas.Web.Controllers
 
             item.UserId = UserState.Info.Id;
 
-            //重构文章中的图片 title
+            //重构文章中的图片 title（标题编码后作为属性值）
+            string title = HttpUtility.HtmlAttributeEncode(item.Title ?? string.Empty).Replace("$", "$$");
             Regex r = new Regex("title=\"\\w+.(png|jpg|gif)\"");
-            item.AContent = r.Replace(item.AContent, ("title=\"" + item.Title + "\""));
+            item.AContent = r.Replace(item.AContent, ("title=\"" + title + "\""));
             //重构文章中的图片 alt
             r = new Regex("alt=\"\\w+.(png|jpg|gif)\"");
-            item.AContent = r.Replace(item.AContent, "alt=\"" + item.Title + "\"");
+            item.AContent = r.Replace(item.AContent, "alt=\"" + title + "\"");
             if (item.Id.HasValue)
             {
                 _baseService.Update(item, new { item.Id });
@@ -346,7 +343,8 @@ namespace MyWeb.Areas.Web.Controllers
         /// </summary>
         /// <param name="id"></param>
         /// <returns></returns>
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteArticle(int id)
         {
             var article = _baseService.QueryById<Article>(id);
@@ -459,7 +457,8 @@ namespace MyWeb.Areas.Web.Controllers
             return View(message);
         }
 
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteMessage(int? id)
         {
             _messageService.DeleteUserMessage(UserState.Info.Id.Value, id);
@@ -498,7 +497,8 @@ namespace MyWeb.Areas.Web.Controllers
             return View(list);
         }
 
-        [HttpGet]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult DeleteFavorite(int id)
         {
             _favoriteService.Delete(id, UserState.Info.Id.Value);

@@ -83,6 +83,10 @@ namespace MyWeb.Areas.Manage.Controllers
             if (request.Id != null)
             {
                 item = _baseService.QueryById<Forum>(request.Id.Value);
+                if (item == null)
+                {
+                    return this.Fail("板块不存在");
+                }
             }
             this.TryUpdateModel(item);
             if (string.IsNullOrEmpty(item.Icon))

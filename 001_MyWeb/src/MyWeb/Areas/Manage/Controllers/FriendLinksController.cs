@@ -47,6 +47,10 @@ namespace MyWeb.Areas.Manage.Controllers
             if (item.Id != null)
             {
                 item = _baseService.QueryById<FriendLink>(item.Id);
+                if (item == null)
+                {
+                    return this.Fail("友情链接不存在");
+                }
             }
             this.TryUpdateModel(item);
             if (item.Id != null)

@@ -107,6 +107,10 @@ namespace MyWeb.Areas.Manage.Controllers
             if (item.Id.HasValue)
             {
                 item = _baseService.QueryById<Post>(item.Id);
+                if (item == null)
+                {
+                    return this.Fail();
+                }
                 TryUpdateModel(item);
                 _baseService.Update(item, new { item.Id });
                 return this.Success(new { item.Id });

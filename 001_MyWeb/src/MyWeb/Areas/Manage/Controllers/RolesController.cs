@@ -40,6 +40,10 @@ namespace MyWeb.Areas.Manage.Controllers
             if (id.HasValue)
             {
                 model = _baseService.QueryById<Role>(id);
+                if (model == null)
+                {
+                    return Redirect("~/Manage/Roles");
+                }
             }
             ViewBag.Permissions = _baseService.Query<Permission>(new PermissionQuery{ OrderDirection = SimpleSql.OrderDirection.Asc });
             var rolePermissions = new List<RolePermission>();
@@ -58,6 +62,10 @@ namespace MyWeb.Areas.Manage.Controllers
             if (item.Id.HasValue)
             {
                 item = _baseService.QueryById<Role>(item.Id);
+                if (item == null)
+                {
+                    return this.Fail("角色不存在");
+                }
             }
             TryUpdateModel(item);
 

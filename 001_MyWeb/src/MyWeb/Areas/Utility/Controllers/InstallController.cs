@@ -65,10 +65,10 @@ namespace MyWeb.Areas.Utility.Controllers
                 using (var sr = new System.IO.StreamReader(this.Server.MapPath("~/Static/Install/webconfig.txt")))
                 {
                     webConfigContent = sr.ReadToEnd();
-                    webConfigContent = webConfigContent.Replace("{dbaddress}", dbAddress);
-                    webConfigContent = webConfigContent.Replace("{dbname}", dbName);
-                    webConfigContent = webConfigContent.Replace("{userid}", userId);
-                    webConfigContent = webConfigContent.Replace("{password}", password);
+                    webConfigContent = webConfigContent.Replace("{dbaddress}", ConnectionStringValue(dbAddress));
+                    webConfigContent = webConfigContent.Replace("{dbname}", ConnectionStringValue(dbName));
+                    webConfigContent = webConfigContent.Replace("{userid}", ConnectionStringValue(userId));
+                    webConfigContent = webConfigContent.Replace("{password}", ConnectionStringValue(password));
                 }
                 using (var fs2 = new System.IO.FileStream(this.Server.MapPath("~/web.config"), System.IO.FileMode.Create))
                 {
@@ -84,6 +84,16 @@ namespace MyWeb.Areas.Utility.Controllers
             {
                 return this.Fail("发生异常：" + e.Message);
             }
+        }
+
+        /// <summary>
+        /// 连接字符串中的值：按连接字符串的规则加引号，再转义为xml属性值
+        /// </summary>
+        private static string ConnectionStringValue(string value)
+        {
+            var builder = new System.Text.StringBuilder();
+            System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(builder, "v", value);
+            return System.Security.SecurityElement.Escape(builder.ToString().Substring(2));
         }
 
         /// <summary>

@@ -29,15 +29,18 @@ namespace MyWeb.Areas.Utility.Controllers
             {
                 using (var g = System.Drawing.Graphics.FromImage(image))
                 {
-                    var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(51, 122, 183));
-                    g.Clear(System.Drawing.Color.FromArgb(255, 255, 255));
-                    g.DrawString(vcodeValue, new System.Drawing.Font("MS Sans Serif", 26, System.Drawing.FontStyle.Strikeout, System.Drawing.GraphicsUnit.Pixel), brush, new System.Drawing.PointF(6, 6));
+                    using (var brush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(51, 122, 183)))
+                    using (var font = new System.Drawing.Font("MS Sans Serif", 26, System.Drawing.FontStyle.Strikeout, System.Drawing.GraphicsUnit.Pixel))
+                    {
+                        g.Clear(System.Drawing.Color.FromArgb(255, 255, 255));
+                        g.DrawString(vcodeValue, font, brush, new System.Drawing.PointF(6, 6));
+                    }
                 }
 
                 using (var ms = new System.IO.MemoryStream())
                 {
                     image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                    return File(ms.ToArray(), "image/jpeg");
+                    return File(ms.ToArray(), "image/png");
                 }
             }
         }

@@ -290,6 +290,11 @@ namespace MyWeb.Areas.Web.Controllers
         {
             this.CheckArgumentMissingForAjax(request.ArticleId, "ArticleId");
             this.CheckArgumentMissingForAjax(request.TargetCommentId, "TargetCommentId");
+            var article = _baseService.QueryById<Article>(request.ArticleId);
+            if (article == null || article.Status != EnumArticleStatus.PUBLISHED)
+            {
+                return this.Fail("文章不存在");
+            }
 
             Comment targetComment = null;
             User targetUser = null;
