@@ -9,7 +9,6 @@ using SimpleSql;
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
