@@ -7,7 +7,7 @@ set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 run="$top/run"
 data="${MYWEB_DATA:-$run/data}"
-webroot="$top/001_MyWeb/src/MyWeb"
+webroot="$top/src/MyWeb"
 sqlserver="$top/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll"
 
 install_missing()
