@@ -37,9 +37,9 @@ namespace MyWeb.Uploader.Handlers
     /// <summary>
     /// 上传处理的json结果
     /// </summary>
-    public class j<T>
+    public class UploadResult<T>
     {
-        public j(T message, bool success = false)
+        public UploadResult(T message, bool success = false)
         {
             this.message = message;
             this.success = success;

@@ -15,7 +15,7 @@ namespace MyWeb.Areas.Admin.Uploader.Handlers
 
         public override void Process()
         {
-            WriteJson(new j<string>("登陆超时或者非管理员无法上传图片。"));
+            WriteJson(new UploadResult<string>("登陆超时或者非管理员无法上传图片。"));
         }
     }
 }
