@@ -70,9 +70,9 @@ namespace MyWeb.Areas.Utility.Controllers
                     webConfigContent = webConfigContent.Replace("{userid}", ConnectionStringValue(userId));
                     webConfigContent = webConfigContent.Replace("{password}", ConnectionStringValue(password));
                 }
-                using (var fs2 = new System.IO.FileStream(this.Server.MapPath("~/web.config"), System.IO.FileMode.Create))
+                using (var fs = new System.IO.FileStream(this.Server.MapPath("~/web.config"), System.IO.FileMode.Create))
                 {
-                    using (var sw = new System.IO.StreamWriter(fs2))
+                    using (var sw = new System.IO.StreamWriter(fs))
                     {
                         sw.Write(webConfigContent);
                     }
@@ -125,9 +125,9 @@ namespace MyWeb.Areas.Utility.Controllers
                     webConfig = sr.ReadToEnd();
                     webConfig = webConfig.Replace("{Installed}", "true");
                 }
-                using (var fs2 = new System.IO.FileStream(this.Server.MapPath("~/web.config"), System.IO.FileMode.Create))
+                using (var fs = new System.IO.FileStream(this.Server.MapPath("~/web.config"), System.IO.FileMode.Create))
                 {
-                    using (var sw = new System.IO.StreamWriter(fs2))
+                    using (var sw = new System.IO.StreamWriter(fs))
                     {
                         sw.Write(webConfig);
                     }
@@ -215,16 +215,16 @@ namespace MyWeb.Areas.Utility.Controllers
             }
 
             // 站点配置
-            var ws = _baseService.Query<WebConfig>(new WebConfigQuery());
-            var w = ws.FirstOrDefault(x => x.ConfigKey == "SiteName");
-            w.ConfigValue = siteName;
-            _baseService.Update(w);
-            var w2 = ws.FirstOrDefault(x => x.ConfigKey == "SiteAddress");
-            w2.ConfigValue = siteAddress;
-            _baseService.Update(w2);
-            var w3 = ws.FirstOrDefault(x => x.ConfigKey == "Copyright");
-            w3.ConfigValue = "Copyright ©" + System.DateTime.Now.Year + " " + siteAddress.Replace("http://", string.Empty).Replace("https://", string.Empty).Replace("HTTP://", string.Empty).Replace("HTTPS://", string.Empty) + " 沪ICP备xxx号";
-            _baseService.Update(w3);
+            var webConfigs = _baseService.Query<WebConfig>(new WebConfigQuery());
+            var siteNameConfig = webConfigs.FirstOrDefault(x => x.ConfigKey == "SiteName");
+            siteNameConfig.ConfigValue = siteName;
+            _baseService.Update(siteNameConfig);
+            var siteAddressConfig = webConfigs.FirstOrDefault(x => x.ConfigKey == "SiteAddress");
+            siteAddressConfig.ConfigValue = siteAddress;
+            _baseService.Update(siteAddressConfig);
+            var copyrightConfig = webConfigs.FirstOrDefault(x => x.ConfigKey == "Copyright");
+            copyrightConfig.ConfigValue = "Copyright ©" + System.DateTime.Now.Year + " " + siteAddress.Replace("http://", string.Empty).Replace("https://", string.Empty).Replace("HTTP://", string.Empty).Replace("HTTPS://", string.Empty) + " 沪ICP备xxx号";
+            _baseService.Update(copyrightConfig);
             _webConfigCacheService.Remove();
 
             // 创建管理员
