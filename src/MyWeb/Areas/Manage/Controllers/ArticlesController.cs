@@ -106,17 +106,17 @@ namespace MyWeb.Areas.Manage.Controllers
                             using (var img = this.LoadSiteImage(imgUrl))
                             {
                                 if (img == null) { continue; }
-                                var flag = false;
+                                var coversThumbnail = false;
                                 if (img.Width >= 240)
                                 {
                                     width = 240;
                                     height = 240 * img.Height / img.Width;
                                     if (height >= 160)
                                     {
-                                        flag = true;
+                                        coversThumbnail = true;
                                     }
                                 }
-                                if (!flag)
+                                if (!coversThumbnail)
                                 {
                                     if (img.Height >= 160)
                                     {
@@ -124,11 +124,11 @@ namespace MyWeb.Areas.Manage.Controllers
                                         width = 160 * img.Width / img.Height;
                                         if (width >= 240)
                                         {
-                                            flag = true;
+                                            coversThumbnail = true;
                                         }
                                     }
                                 }
-                                if (flag)
+                                if (coversThumbnail)
                                 {
                                     completed = true;
                                     using (var image = new Bitmap(width, height))
