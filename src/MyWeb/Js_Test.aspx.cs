@@ -26,14 +26,14 @@ namespace MyWeb
         protected void Page_Load(object sender, EventArgs e)
         {
 
-            MyWeb.BLL.Contents b1l = new MyWeb.BLL.Contents();
-            pcount = b1l.GetCount("");
+            MyWeb.BLL.Contents bll = new MyWeb.BLL.Contents();
+            pcount = bll.GetCount("");
             //接受一个页数变量默认等于0
             if (!Int32.TryParse(Request.QueryString["page"], out page))
             {
                 page = 0;
             }
-            DataSet ds = b1l.GetPageList(pagesize, page, "", "Id desc");
+            DataSet ds = bll.GetPageList(pagesize, page, "", "Id desc");
             JsonText = DataTableToJson(ds.Tables[0]);
         }
 
