@@ -53,8 +53,8 @@ namespace MyWeb
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
-                int size = Convert.ToInt32(ds.Tables[0].Rows[i]["ID"].ToString());
-                MyWeb.Model.Contents model = bll.GetModel(size);
+                int id = Convert.ToInt32(ds.Tables[0].Rows[i]["ID"].ToString());
+                MyWeb.Model.Contents model = bll.GetModel(id);
                 sb.Append(i == 0 ? "" : ",").Append(js.Serialize(model));
             }
             JsonText = Dtb2Json(ds.Tables[0]);
