@@ -12,9 +12,9 @@ namespace MyWeb.Controllers
     public class HomeController : Controller
     {
         IBloodRepository bloodrepository;
-        public HomeController(IBloodRepository i)
+        public HomeController(IBloodRepository repository)
         {
-            this.bloodrepository = i;
+            this.bloodrepository = repository;
         }
 
         public ActionResult Index()
@@ -29,8 +29,8 @@ namespace MyWeb.Controllers
                 ViewBag.result = "Please Login first";
                 return View("Index");
             }
-            List<Event> event1 = bloodrepository.GetEvents();
-            return View(event1.OrderByDescending(p => p.Id).ToPagedList(page, 3));
+            List<Event> events = bloodrepository.GetEvents();
+            return View(events.OrderByDescending(p => p.Id).ToPagedList(page, 3));
         }
         public ActionResult Announcement()
         {
@@ -61,8 +61,8 @@ namespace MyWeb.Controllers
                 ViewBag.result = "Please Login first";
                 return View("Index");
             }
-            List<Event> event1 = bloodrepository.GetEvents();
-            return View(event1.OrderByDescending(p => p.Id).ToPagedList(page, 3));
+            List<Event> events = bloodrepository.GetEvents();
+            return View(events.OrderByDescending(p => p.Id).ToPagedList(page, 3));
         }
         public ActionResult Signup()
         {
