@@ -48,15 +48,12 @@ namespace MyWeb.Models
         public string login(String username, String password)
         {
 
-            String type= cx.Users.Where(x => x.username.Equals(username) && x.Password.Equals(password)).Select(x => x.Type).FirstOrDefault();
-
-            return type;
+            return cx.Users.Where(x => x.username.Equals(username) && x.Password.Equals(password)).Select(x => x.Type).FirstOrDefault();
         }
 
         public string GetPassword(string username, string email)
         {
-            string passw = cx.Users.Where(x => x.username.Equals(username) && x.Email.Equals(email)).Select(x => x.Password).FirstOrDefault();
-            return passw;
+            return cx.Users.Where(x => x.username.Equals(username) && x.Email.Equals(email)).Select(x => x.Password).FirstOrDefault();
 
         }
 
