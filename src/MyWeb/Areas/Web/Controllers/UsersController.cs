@@ -230,10 +230,10 @@ namespace MyWeb.Areas.Web.Controllers
                 MatchCollection mc = reg.Matches(item.AContent);
                 if (mc.Count > 0)
                 {
-                    bool flag = false;
+                    bool found = false;
                     foreach (Match m in mc)
                     {
-                        if (!flag)
+                        if (!found)
                         {
                             string imgUrl = m.Groups["imgUrl"].Value;
                             using (var image = this.LoadSiteImage(imgUrl, _webConfigCacheService.Query().SiteAddress))
@@ -242,17 +242,17 @@ namespace MyWeb.Areas.Web.Controllers
                                 {
                                     continue;//不是本站图片或无法读取，跳过
                                 }
-                                bool bl = false;
+                                bool fits = false;
                                 if (image.Width >= 240)//图片宽度大于240，缩放至240
                                 {
                                     width = 240;
                                     height = 240 * image.Height / image.Width;
                                     if (height >= 160)
                                     {
-                                        bl = true;
+                                        fits = true;
                                     }
                                 }
-                                if (!bl)
+                                if (!fits)
                                 {
                                     if (image.Height >= 160)
                                     {
@@ -260,13 +260,13 @@ namespace MyWeb.Areas.Web.Controllers
                                         width = 160 * image.Width / image.Height;
                                         if (width >= 240)
                                         {
-                                            bl = true;
+                                            fits = true;
                                         }
                                     }
                                 }
-                                if (bl)
+                                if (fits)
                                 {
-                                    flag = true;
+                                    found = true;
                                     using (var oldImage = new System.Drawing.Bitmap(width, height))
                                     {
                                         using (var g = System.Drawing.Graphics.FromImage(oldImage))
