@@ -106,17 +106,17 @@ namespace MyWeb.Areas.Manage.Controllers
                             using (var img = this.LoadSiteImage(imgUrl))
                             {
                                 if (img == null) { continue; }
-                                var coversThumbnail = false;
+                                var fits = false;
                                 if (img.Width >= 240)
                                 {
                                     width = 240;
                                     height = 240 * img.Height / img.Width;
                                     if (height >= 160)
                                     {
-                                        coversThumbnail = true;
+                                        fits = true;
                                     }
                                 }
-                                if (!coversThumbnail)
+                                if (!fits)
                                 {
                                     if (img.Height >= 160)
                                     {
@@ -124,11 +124,11 @@ namespace MyWeb.Areas.Manage.Controllers
                                         width = 160 * img.Width / img.Height;
                                         if (width >= 240)
                                         {
-                                            coversThumbnail = true;
+                                            fits = true;
                                         }
                                     }
                                 }
-                                if (coversThumbnail)
+                                if (fits)
                                 {
                                     completed = true;
                                     using (var image = new Bitmap(width, height))

@@ -230,10 +230,10 @@ namespace MyWeb.Areas.Web.Controllers
                 MatchCollection mc = reg.Matches(item.AContent);
                 if (mc.Count > 0)
                 {
-                    bool found = false;
+                    bool completed = false;
                     foreach (Match m in mc)
                     {
-                        if (!found)
+                        if (!completed)
                         {
                             string imgUrl = m.Groups["imgUrl"].Value;
                             using (var image = this.LoadSiteImage(imgUrl, _webConfigCacheService.Query().SiteAddress))
@@ -266,7 +266,7 @@ namespace MyWeb.Areas.Web.Controllers
                                 }
                                 if (fits)
                                 {
-                                    found = true;
+                                    completed = true;
                                     using (var oldImage = new System.Drawing.Bitmap(width, height))
                                     {
                                         using (var g = System.Drawing.Graphics.FromImage(oldImage))
