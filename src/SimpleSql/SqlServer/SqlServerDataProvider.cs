@@ -166,7 +166,7 @@ namespace SimpleSql
             }
             var tableName = typeof(T).GetTableName();
             List<string> strings = new List<string>();
-            List<string> _strings = new List<string>();
+            List<string> paramNames = new List<string>();
             List<SqlParameter> parameters = new List<SqlParameter>();
             var t = model.GetType();
             foreach (var item in t.GetProperties())
@@ -176,15 +176,15 @@ namespace SimpleSql
                 if (name != "Id" && value != null)
                 {
                     strings.Add(name ?? "");
-                    _strings.Add("@" + name);
+                    paramNames.Add("@" + name);
                     parameters.Add(new SqlParameter("@" + name, value));
                 }
             }
-            if (!strings.Any() || !_strings.Any())
+            if (!strings.Any() || !paramNames.Any())
             {
                 throw new Exception("对象没有可用属性");
             }
-            string sql = "INSERT INTO " + tableName + " (" + string.Join(",", strings.ToArray()) + ") OUTPUT INSERTED.* VALUES(" + string.Join(",", _strings.ToArray()) + ")";
+            string sql = "INSERT INTO " + tableName + " (" + string.Join(",", strings.ToArray()) + ") OUTPUT INSERTED.* VALUES(" + string.Join(",", paramNames.ToArray()) + ")";
             try
             {
                 var m = SqlQuery<T>(sql, parameters.ToArray(), transaction).FirstOrDefault();
@@ -359,13 +359,13 @@ namespace SimpleSql
             {
                 if (IsClass(item.PropertyType))
                 {
-                    List<PropertyInfo> __pInfos = new List<PropertyInfo>();
+                    List<PropertyInfo> nestedPInfos = new List<PropertyInfo>();
                     if (pInfos != null)
                     {
-                        __pInfos.AddRange(pInfos);
+                        nestedPInfos.AddRange(pInfos);
                     }
-                    __pInfos.Add(item);
-                    keyValuePairs.Add(item.Name, ReadToDictionary(dic, item.PropertyType, __pInfos));
+                    nestedPInfos.Add(item);
+                    keyValuePairs.Add(item.Name, ReadToDictionary(dic, item.PropertyType, nestedPInfos));
                 }
                 else
                 {
@@ -627,7 +627,7 @@ namespace SimpleSql
             }
             var tableName = typeof(T).GetTableName();
             List<string> strings = new List<string>();
-            List<string> _strings = new List<string>();
+            List<string> whereSql = new List<string>();
             bool updateTime = false;
             List<SqlParameter> parameters = new List<SqlParameter>();
             if (filters != null)
@@ -638,7 +638,7 @@ namespace SimpleSql
                     var name = item.Name;
                     if (value != null)
                     {
-                        _strings.Add(name + "=@p" + name);
+                        whereSql.Add(name + "=@p" + name);
                         parameters.Add(new SqlParameter("@p" + name, value));
                     }
                     else
@@ -660,7 +660,7 @@ namespace SimpleSql
                 {
                     if (value != null)
                     {
-                        _strings.Add(name + "=@p" + name);
+                        whereSql.Add(name + "=@p" + name);
                         parameters.Add(new SqlParameter("@p" + name, value));
                     }
                     else
@@ -682,11 +682,11 @@ namespace SimpleSql
             {
                 throw new Exception("没有需要更新的字段");
             }
-            if (!_strings.Any())
+            if (!whereSql.Any())
             {
                 throw new Exception("更新条件不能为空");
             }
-            string sql = "UPDATE " + tableName + " SET " + string.Join(",", strings) + (updateTime ? ",LastModifyTime=GETDATE()" : string.Empty) + " WHERE " + string.Join(" AND ", _strings.ToArray());
+            string sql = "UPDATE " + tableName + " SET " + string.Join(",", strings) + (updateTime ? ",LastModifyTime=GETDATE()" : string.Empty) + " WHERE " + string.Join(" AND ", whereSql.ToArray());
             try
             {
                 return SqlExecute(sql, parameters.ToArray(), transaction);
