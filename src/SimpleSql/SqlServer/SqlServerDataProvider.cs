@@ -329,8 +329,7 @@ namespace SimpleSql
                     {
                         cmd.Transaction = SqlServerTransaction.GetSqlTransaction(transaction);
                     }
-                    var time = (DateTime)cmd.ExecuteScalar();
-                    return time;
+                    return (DateTime)cmd.ExecuteScalar();
                 }
             }
         }
