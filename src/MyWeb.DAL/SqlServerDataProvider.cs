@@ -217,12 +217,12 @@ namespace MyWeb.DAL
                         result = connection.Query<T>(sql, model).FirstOrDefault();
                 if (result != null)
                 {
-                    var type1 = result.GetType();
-                    var properties = type1.GetProperties();
-                    var p1 = type1.GetProperties();
+                    var resultType = result.GetType();
+                    var properties = resultType.GetProperties();
+                    var resultProperties = resultType.GetProperties();
                     for (int i = 0; i < properties.Length; i++)
                     {
-                        properties[i].SetValue(model, p1[i].GetValue(result));
+                        properties[i].SetValue(model, resultProperties[i].GetValue(result));
                     }
                 }
             }
@@ -305,14 +305,14 @@ namespace MyWeb.DAL
             if (transaction != null)
             {
                 query.Count = transaction.Connection.GetCount(sql, query, SqlServerTransaction.GetSqlTransaction(transaction));
-                var parameters = sql + query.ToPagedSql();
-                return transaction.Connection.Query<T>(parameters, query, SqlServerTransaction.GetSqlTransaction(transaction)).ToArray();
+                var pagedSql = sql + query.ToPagedSql();
+                return transaction.Connection.Query<T>(pagedSql, query, SqlServerTransaction.GetSqlTransaction(transaction)).ToArray();
             }
             using (var connection = GetDbConnection())
             {
                 query.Count = connection.GetCount(sql, query);
-                var parameters = sql + query.ToPagedSql();
-                return connection.Query<T>(parameters, query).ToArray();
+                var pagedSql = sql + query.ToPagedSql();
+                return connection.Query<T>(pagedSql, query).ToArray();
             }
         }
         /// <summary>
@@ -426,15 +426,15 @@ namespace MyWeb.DAL
                 if (transaction != null)
                 {
                     query.Count = transaction.Connection.GetCount(sql, parameters, SqlServerTransaction.GetSqlTransaction(transaction));
-                    var parameters1 = sql + query.ToPagedSql();
-                    return transaction.Connection.Query<T>(parameters1, parameters, SqlServerTransaction.GetSqlTransaction(transaction)).ToArray();
+                    var pagedSql = sql + query.ToPagedSql();
+                    return transaction.Connection.Query<T>(pagedSql, parameters, SqlServerTransaction.GetSqlTransaction(transaction)).ToArray();
                 }
                 else {
                     using (var connection = GetDbConnection())
                     {
                         query.Count = connection.GetCount(sql, parameters);
-                        var parameters1 = sql + query.ToPagedSql();
-                        return connection.Query<T>(parameters1, parameters).ToArray();
+                        var pagedSql = sql + query.ToPagedSql();
+                        return connection.Query<T>(pagedSql, parameters).ToArray();
                     }
                 }
 
