@@ -12,16 +12,16 @@ namespace Common
         /// </summary >
         /// <param name="sFile" >待压缩图片路径,绝对路径< /param >
         /// <param name="outPath" >输出文件路径,绝对路径< /param >
-        /// <param name="flag" >压缩质量< /param >
+        /// <param name="quality" >压缩质量< /param >
         /// <returns ></returns >
-        public static bool GetPicThumbnail(string sFile, string outPath, int flag)
+        public static bool GetPicThumbnail(string sFile, string outPath, int quality)
 
         {
             System.Drawing.Image iSource = System.Drawing.Image.FromFile(sFile);
             System.Drawing.Imaging.ImageFormat tFormat = iSource.RawFormat;
             System.Drawing.Imaging.EncoderParameters ep = new System.Drawing.Imaging.EncoderParameters();
             long[] qy = new long[1];
-            qy[0] = flag;
+            qy[0] = quality;
             System.Drawing.Imaging.EncoderParameter eParam = new System.Drawing.Imaging.EncoderParameter
             (System.Drawing.Imaging.Encoder.Quality, qy);
             ep.Param[0] = eParam;
