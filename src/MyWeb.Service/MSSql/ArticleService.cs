@@ -191,10 +191,10 @@ namespace MyWeb.Service.MSSql
             var articles = _database.Query<Article>(query);
             if (articles.Any())
             {
-                foreach (var post in articles)
+                foreach (var article in articles)
                 {
-                    post.IsDelete = true;
-                    _database.Update<Article>(post);
+                    article.IsDelete = true;
+                    _database.Update<Article>(article);
                 }
             }
         }
