@@ -121,14 +121,14 @@ namespace MyWeb.Service.MSSql
             }
             else
             {
-                var topNum1 = topNum / 2;
-                var topNum2 = topNum - topNum1;
+                var recentTopNum = topNum / 2;
+                var olderTopNum = topNum - recentTopNum;
 
-                var posts1 = _database.Query<Post>($"select top {topNum1} * from posts where IsEnable = 1 and isdelete = 0 and createtime >= @dateFrom order by readquantity desc", new { dateFrom = DateTime.Now.Date.AddDays(-90) });
+                var recentPosts = _database.Query<Post>($"select top {recentTopNum} * from posts where IsEnable = 1 and isdelete = 0 and createtime >= @dateFrom order by readquantity desc", new { dateFrom = DateTime.Now.Date.AddDays(-90) });
 
-                var posts2 = _database.Query<Post>($"select top {topNum2} * from posts where IsEnable = 1 and isdelete = 0 and createtime < @dateTo order by readquantity desc", new { dateTo = DateTime.Now.Date.AddDays(-90) });
+                var olderPosts = _database.Query<Post>($"select top {olderTopNum} * from posts where IsEnable = 1 and isdelete = 0 and createtime < @dateTo order by readquantity desc", new { dateTo = DateTime.Now.Date.AddDays(-90) });
 
-                return posts1.Union(posts2);
+                return recentPosts.Union(olderPosts);
             }
         }
     }
