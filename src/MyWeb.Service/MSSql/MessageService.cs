@@ -84,22 +84,22 @@ namespace MyWeb.Service.MSSql
             var lastUserMessage = _database.Query<UserMessage>("select top 1 * from usermessages where userid=@userId order by id desc", new { userId }).FirstOrDefault();
             if (lastUserMessage != null)
             {
-                var msg1 = _database.Query<Message>("select * from messages where id>@id and type=@type and isdelete=0", new { id = lastUserMessage.MessageId, type = EnumMessageType.Public });
+                var publicMessages = _database.Query<Message>("select * from messages where id>@id and type=@type and isdelete=0", new { id = lastUserMessage.MessageId, type = EnumMessageType.Public });
 
-                var msg2 = _database.Query<Message>("select t1.* from messages t1 inner join messageusers t2 on t1.id=t2.messageid where t1.id>@id and t1.type=@type and t1.isdelete=0 and t2.userid=@userId", new { id = lastUserMessage.MessageId, type = EnumMessageType.Private, userId });
+                var privateMessages = _database.Query<Message>("select t1.* from messages t1 inner join messageusers t2 on t1.id=t2.messageid where t1.id>@id and t1.type=@type and t1.isdelete=0 and t2.userid=@userId", new { id = lastUserMessage.MessageId, type = EnumMessageType.Private, userId });
 
-                newMessages = msg1.Union(msg2).OrderBy(x => x.Id).ToList();
+                newMessages = publicMessages.Union(privateMessages).OrderBy(x => x.Id).ToList();
             }
             else
             {
                 var user = _database.QueryById<User>(userId);
                 if (user != null)
                 {
-                    var msg1 = _database.Query<Message>("select * from messages where createtime>=@createTime and type=@type and isdelete=0", new { createTime = user.CreateTime, type = EnumMessageType.Public });
+                    var publicMessages = _database.Query<Message>("select * from messages where createtime>=@createTime and type=@type and isdelete=0", new { createTime = user.CreateTime, type = EnumMessageType.Public });
 
-                    var msg2 = _database.Query<Message>("select t1.* from messages t1 inner join messageusers t2 on t1.id=t2.messageid where t1.createtime>=@createTime and t1.type=@type and t1.isdelete=0 and t2.userid=@userId", new { createTime=user.CreateTime, type = EnumMessageType.Private, userId });
+                    var privateMessages = _database.Query<Message>("select t1.* from messages t1 inner join messageusers t2 on t1.id=t2.messageid where t1.createtime>=@createTime and t1.type=@type and t1.isdelete=0 and t2.userid=@userId", new { createTime=user.CreateTime, type = EnumMessageType.Private, userId });
 
-                    newMessages = msg1.Union(msg2).OrderBy(x => x.Id).ToList();
+                    newMessages = publicMessages.Union(privateMessages).OrderBy(x => x.Id).ToList();
                 }
             }
 
