@@ -10,8 +10,8 @@ namespace MyWeb.Service
     {
 
 
-        void UpdateForumManagersAsync(string forumManagerUserIds, int forumId, int CreateUserId);
-        void CreateForumManagersAsync(string forumManagerUserIds, int forumId, int CreateUserId);
+        void UpdateForumManagers(string forumManagerUserIds, int forumId, int CreateUserId);
+        void CreateForumManagers(string forumManagerUserIds, int forumId, int CreateUserId);
 
         List<User> GetForumManagers(int? forumId);
     }

@@ -17,7 +17,7 @@ namespace MyWeb.Service.MSSql
             _database = db;
         }
 
-        public void CreateForumManagersAsync(string forumManagerUserIds, int forumId, int CreateUserId)
+        public void CreateForumManagers(string forumManagerUserIds, int forumId, int CreateUserId)
         {
             if (!string.IsNullOrWhiteSpace(forumManagerUserIds))
             {
@@ -51,7 +51,7 @@ namespace MyWeb.Service.MSSql
             return _database.Query<User>("select users.* from forummanagers inner join users on forummanagers.userid=users.id where forummanagers.forumid=@forumId order by forummanagers.sort asc", new { forumId });
         }
 
-        public void UpdateForumManagersAsync(string forumManagerUserIds, int forumId, int CreateUserId)
+        public void UpdateForumManagers(string forumManagerUserIds, int forumId, int CreateUserId)
         {
             var userIds = new string[] { };
             if (!string.IsNullOrWhiteSpace(forumManagerUserIds))

@@ -100,12 +100,12 @@ namespace MyWeb.Areas.Manage.Controllers
             if (item.Id != null)
             {
                 _baseService.Update(item, new { Id = item.Id });
-                _forumService.UpdateForumManagersAsync(request.ForumManagerUserIds, item.Id.Value, UserState.Info.Id.Value);
+                _forumService.UpdateForumManagers(request.ForumManagerUserIds, item.Id.Value, UserState.Info.Id.Value);
             }
             else
             {
                 _baseService.Create(item);
-                _forumService.CreateForumManagersAsync(request.ForumManagerUserIds, item.Id.Value, UserState.Info.Id.Value);
+                _forumService.CreateForumManagers(request.ForumManagerUserIds, item.Id.Value, UserState.Info.Id.Value);
             }
             return this.Success(new { item.Id });
         }
