@@ -23,12 +23,12 @@ namespace MyWeb.Service
         public ServiceManage()
         {
             var builder = new ContainerBuilder();
-            this.GetBuilder(builder);
+            this.RegisterServices(builder);
 
             _container = builder.Build();
         }
 
-        public void GetBuilder(ContainerBuilder builder)
+        public void RegisterServices(ContainerBuilder builder)
         {
             builder.RegisterType<ArticleService>().As<IArticleService>().InstancePerLifetimeScope();
             builder.RegisterType<ArticleCacheService>().As<IArticleCacheService>().InstancePerLifetimeScope();
