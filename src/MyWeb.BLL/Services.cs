@@ -21,11 +21,11 @@ namespace MyWeb.BLL
         public ServiceManage()
         {
             var builder = new ContainerBuilder();
-            GetBuilder(builder);
+            RegisterServices(builder);
             _container = builder.Build();
         }
 
-        public void GetBuilder(ContainerBuilder builder)
+        public void RegisterServices(ContainerBuilder builder)
         {
             builder.RegisterType<MSSql.ArticleService>().As<IArticleService>().InstancePerLifetimeScope();
             builder.RegisterType<Cache.ArticleCacheService>().As<IArticleCacheService>().InstancePerLifetimeScope();
