@@ -44,10 +44,10 @@ namespace MyWeb.BLL.MSSql
                 {
                     updateTagStr.AppendFormat(",{0}", tags);
                 }
-                string[] alibaba = updateTagStr.ToString().Trim(',').Split(',');
-                if (alibaba.Any())
+                string[] tagWords = updateTagStr.ToString().Trim(',').Split(',');
+                if (tagWords.Any())
                 {
-                    foreach (var tag in alibaba)
+                    foreach (var tag in tagWords)
                     {
                         var tagObj = tagArray.FirstOrDefault(x => x.Word == tag);
                         if (tagObj == null)
