@@ -192,10 +192,9 @@ namespace SimpleSql
                 {
                     Type type = m.GetType();
                     var props = type.GetProperties();
-                    var newprops = type.GetProperties();
                     for (int i = 0; i < props.Length; i++)
                     {
-                        props[i].SetValue(model, newprops[i].GetValue(m));
+                        props[i].SetValue(model, props[i].GetValue(m));
                     }
                 }
             }
