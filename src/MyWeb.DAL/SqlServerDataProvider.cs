@@ -219,10 +219,9 @@ namespace MyWeb.DAL
                 {
                     var resultType = result.GetType();
                     var properties = resultType.GetProperties();
-                    var resultProperties = resultType.GetProperties();
                     for (int i = 0; i < properties.Length; i++)
                     {
-                        properties[i].SetValue(model, resultProperties[i].GetValue(result));
+                        properties[i].SetValue(model, properties[i].GetValue(result));
                     }
                 }
             }
