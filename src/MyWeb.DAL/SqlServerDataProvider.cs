@@ -102,17 +102,14 @@ namespace MyWeb.DAL
                     else if (name.EndsWith("s") && piv is Array)
                     {
                         //以s结尾的数组对应in
-                        if (piv is Array)
+                        var ids = (piv as int?[]).Where(x => x.HasValue).ToArray();
+                        if (ids.Any())
                         {
-                            var ids = (piv as int?[]).Where(x => x.HasValue).ToArray();
-                            if (ids.Any())
-                            {
-                                var colname = name.Remove(name.LastIndexOf("s"), "s".Length);
-                                whereSql.Add(colname + " in (" + string.Join(",", ids) + ")");
-                            }
-                            else
-                                return;
+                            var colname = name.Remove(name.LastIndexOf("s"), "s".Length);
+                            whereSql.Add(colname + " in (" + string.Join(",", ids) + ")");
                         }
+                        else
+                            return;
                     }
                     else
                     {
@@ -386,17 +383,14 @@ namespace MyWeb.DAL
                     else if (name.EndsWith("s") && piv is Array)
                     {
                         //以s结尾的数组对应in
-                        if (piv is Array)
+                        var ids = (piv as int?[]).Where(x =>x.HasValue).ToArray();
+                        if (ids.Any())
                         {
-                            var ids = (piv as int?[]).Where(x =>x.HasValue).ToArray();
-                            if (ids.Any())
-                            {
-                                var colname = name.Remove(name.LastIndexOf("s"), "s".Length);
-                                whereSql.Add(colname + " in (" + string.Join(",", ids) + ")");
-                            }
-                            else
-                                return new T[] { };
+                            var colname = name.Remove(name.LastIndexOf("s"), "s".Length);
+                            whereSql.Add(colname + " in (" + string.Join(",", ids) + ")");
                         }
+                        else
+                            return new T[] { };
                     }
                     else
                     {
